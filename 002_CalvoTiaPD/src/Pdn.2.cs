@@ -1,9 +1,4 @@
 using System;
-using ssln;
-using misc = ssln.win32misc;
-using debug = ssln.win32debug;
-using gzip = ssln.win32gzip;
-using enc = ssln.win32enc;
 
 namespace CalvoTia.PD
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using static COp;
-using static pc;
-using static enc;
+using static CalvoTia.PD.pc;
 
 namespace CalvoTia.PD {
     /// <summary>
@@ -10,35 +8,7 @@ namespace CalvoTia.PD {
     /// brush and image data between records, and form fields are buffered and then written as
     /// separate XObjects.
     /// </summary>
-    public class Pdn:COp {
-        internal bool PropCompressText;
-        internal StrMetaObject[]MetaObject;
-        internal bool encrypt;
-        internal bool DoAes;
-        internal int WinOrgX;
-        internal int WinOrgY;
-        internal int VpOrgX;
-        internal int VpOrgY;
-        internal int WinExtX;
-        internal int WinExtY;
-        internal int VpExtX;
-        internal int VpExtY;
-        internal ClsPdfOut pPdf;
-        internal StrPdfField[]PdfField;
-        internal int TotalPdfFields;
-        internal int FieldBeginStateCount;
-        internal int PathFlag;
-        internal bool PathWritten;
-        internal bool WritingPath;
-        internal bool PathEndWritten;
-        internal XFORM CurXm;
-        internal bool CropPict;
-        internal int ScrResX;
-        internal int ScrResY;
-        internal int MetaLogResY;
-        internal int MetaLogResX;
-        internal int ObjResource;
-
+    public partial class Pdn:COp {
         /// <summary>
         /// Only the low four bits select the slot, so idx is always 0 to 15. Types other than 0x02
         /// and 0x05 are accepted but leave MetaObject unchanged.
@@ -352,13 +322,13 @@ namespace CalvoTia.PD {
                     p.pField = tmpb;
                     p.FieldLen = tmplen;
                     // Length uses AesLen so it matches the stream size after the encryption below.
-                    str = string.Format("/Filter /FlateDecode /Length {0}>>", AesLen(p.FieldLen));
+                    str = string.Format("/Filter /FlateDecode /Length {0}>>", enc.AesLen(p.FieldLen));
                 } else
                     compress = false;
             }
 
             if (!compress)
-                str = String.Format("/Length {0}>>", AesLen(p.FieldLen));
+                str = String.Format("/Length {0}>>", enc.AesLen(p.FieldLen));
             WritePdfText(p, str, true);
             WritePdfTextCrLf(p, "stream", true);
             // reset CR was written
@@ -369,7 +339,7 @@ namespace CalvoTia.PD {
                     p.pField = ReAlloc(p.pField, p.FieldLen + 32 + 1);
                 // PDF encryption keys each stream by its object number and generation, here obj
                 // and 0.
-                EncryptString(p.pField, ref p.FieldLen, obj, 0);
+                enc.EncryptString(p.pField, ref p.FieldLen, obj, 0);
             }
 
             FlushPdfField(p);

@@ -487,7 +487,7 @@ public partial class Pdn : COp {
     if (this.TotalFonts >= this.MaxFonts) {
       // Grows the array by a quarter, and at least to TotalFonts + 10. Example: MaxFonts 40 gives
       // 50, and MaxFonts 0 gives 10.
-      int newMax = this.MulDiv(this.MaxFonts, 5, 4);
+      int newMax = Pdn.MulDiv(this.MaxFonts, 5, 4);
       if (newMax <= this.TotalFonts)
         newMax = this.TotalFonts + 10;
       this.font = this.font != null ? this.ReAlloc(this.font, newMax + 1) : new pc.ClsPdfFont[newMax + 1];

@@ -1,7 +1,4 @@
 using System;
-using Ssl;
-using enc=sones2.Security.Cryptography;
-using pc=CalvoTia.PD.PdfCore;
 
 namespace CalvoTia.PD
 {

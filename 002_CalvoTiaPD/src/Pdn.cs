@@ -742,8 +742,8 @@ namespace CalvoTia.PD
 
 			//...... Initialization .............
 			IntPtr hScrDC = Win32.GetDC(IntPtr.Zero);
-			ScrResX = GetDeviceCaps(hScrDC, 88);   // LOGPIXELSX
-			ScrResY = GetDeviceCaps(hScrDC, 90);   // LOGPIXELSY
+			ScrResX = Win32.GetDeviceCaps(hScrDC, 88);   // LOGPIXELSX
+			ScrResY = Win32.GetDeviceCaps(hScrDC, 90);   // LOGPIXELSY
 			Win32.ReleaseDC(IntPtr.Zero, hScrDC);
 
 			OutFile = OutputFile;

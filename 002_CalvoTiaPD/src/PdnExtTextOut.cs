@@ -429,7 +429,7 @@ namespace CalvoTia.PD
 							if(!FontFile[FontDataFile].IsBold && lf.lfWeight>FW_REGULAR) lf.lfWeight=FW_REGULAR;
 							if(!FontFile[FontDataFile].IsItalic && lf.lfItalic!=0) lf.lfItalic=(byte)0;
 							DidFont=true;
-							htnew2=CreateFontIndirect(ref lf);
+							htnew2=COp.Win32.CreateFontIndirect(ref lf);
 							if(htnew2==IntPtr.Zero)
 							{
 								return true;

@@ -6,9 +6,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.Security.Cryptography.X509Certificates;
 
-using pc;
-using ss;
-using st;
+using static CalvoTia.PD.pc;
 
 namespace CalvoTia.PD
 {

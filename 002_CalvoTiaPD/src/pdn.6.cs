@@ -1,5 +1,4 @@
-using pc;
-using App;
+using static CalvoTia.PD.pc;
 using System;
 using System.Drawing;
 using System.Drawing.Text;
@@ -11,34 +10,8 @@ namespace CalvoTia.PD
     /// Helper for measuring the display's real resolution, mapping Windows language codes to
     /// culture tags, and writing diagnostic text into the PDF output or the log.
     /// </summary>
-    public class Pdn: COp
+    public partial class Pdn: COp
     {
-        internal bool PropDebug = false;
-        /// <summary>
-        /// LangCode and LangId are parallel arrays. An entry at index i in one matches index i in
-        /// the other, and only the first TotalLangCodes slots hold data.
-        /// </summary>
-        internal int[] LangCode = null;
-        internal string[] LangId = null;
-        internal int TotalLangCodes;
-        /// <summary>
-        /// MetaGr and metafile are fields, not locals, because DpiEnhMetafileProc needs them while
-        /// the metafile is being enumerated.
-        /// </summary>
-        private Graphics MetaGr = null;
-        private Metafile metafile = null;
-
-        internal pc.ClsPdfOut pPdf = null;
-
-
-        internal int ScrResX = 0;
-        internal int ScrResY = 0;
-        /// <summary>
-        /// Left at 0 until a line record is played back through DpiEnhMetafileProc.
-        /// </summary>
-        internal int RealDpiX = 0;
-        internal int RealDpiY = 0;
-
         //Get ICC profile (Adobe RGB 1998) as hex text
         private string GetColorProfile()
         {
