@@ -300,6 +300,8 @@ namespace Demo
             loc = new PointF( (float)MetaUnit(2.5), (float)MetaUnit(9.86) );
             gr.DrawString(msg, F3, Brushes.Green, loc);
 
+            PrintSignature(gr, F3, 1944, 7920);
+
             F1.Dispose();
             F2.Dispose();
             F2B.Dispose();

@@ -284,7 +284,6 @@ for (i = 0; i < TotalPdfFields; i++)
     WritePdfDict("V", "Sample Text", 0, true, ObjField);
 
   WritePdfDict("DA", "0 0 1 rg /F0 14 Tf ", 0, true, ObjField);
-  WritePdfText(p, s, true);
   p.indents -= 2;
   WritePdfText(p, ">>", true);
   EndPdfObject();
@@ -506,7 +505,7 @@ int TabPos = p.BufIndex;
 WritePdfText(p, "xref", true);
 s = String.Format("0 {0}", ObjRoot + 1);
 WritePdfText(p, s, true);
-WritePdfText(p, "0000000000 65536 f", true);
+WritePdfText(p, "0000000000 65535 f", true);
 for (i = 0; i < p.TotalObjects; i++)
   {
   s = String.Format("{0}", p.pObjectLoc[ i ]);

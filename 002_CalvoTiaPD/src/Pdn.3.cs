@@ -10,13 +10,13 @@ namespace CalvoTia.PD {
     /// </summary>
     public partial class Pdn:COp {
         /// <summary>
-        /// Only the low four bits select the slot, so idx is always 0 to 15. Types other than 0x02
-        /// and 0x05 are accepted but leave MetaObject unchanged.
+        /// The low byte is the object id that selects the slot. Types other than 0x02 and 0x05 are
+        /// accepted but leave MetaObject unchanged.
         /// </summary>
         internal bool DoObject(int flags, int DataSize, IntPtr pData)
         {
             int type = flags >> 8;
-            int idx = flags & 0xf;
+            int idx = flags & 0xff;
 
             if (idx<0 || idx > 63)
                 return false;
@@ -586,8 +586,8 @@ namespace CalvoTia.PD {
             float[] e = xm.Elements;
             int nx, ny;
             // Results are truncated toward zero, so 2.7 becomes 2 and -2.7 becomes -2.
-            nx = (int)(e[0] * pt.x + e[1] * pt.y + e[4]);
-            ny = (int)(e[2] * pt.x + e[3] * pt.y + e[5]);
+            nx = (int)(e[0] * pt.x + e[2] * pt.y + e[4]);
+            ny = (int)(e[1] * pt.x + e[3] * pt.y + e[5]);
             pt.x = nx;
             pt.y = ny;
             return true;
