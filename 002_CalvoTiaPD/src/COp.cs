@@ -261,13 +261,6 @@ namespace CalvoTia.PD
 		internal const int TWIP = 20;	// twips a point
 	}
 
-	public class CDfl : COp
-	{
-		internal CDfl(Pdn e) : base(e)
-		{
-		}
-	}
-
 	public class CPdo : COp
 	{
 		internal CPdo(Pdn e) : base(e)
