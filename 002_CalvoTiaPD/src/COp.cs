@@ -149,6 +149,22 @@ namespace CalvoTia.PD
 			internal static extern IntPtr CreateCompatibleBitmap(IntPtr hdc, int width, int height);
 			[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
 			internal static extern int memcmp(byte[] b1, byte[] b2, int count);
+			[DllImport("gdi32.dll", EntryPoint = "GetGlyphIndicesW")]
+			internal static extern uint GetGlyphIndices(IntPtr hdc, ushort[] str, int count, [Out] ushort[] glyphs, uint flags);
+			[DllImport("gdi32.dll", EntryPoint = "GetTextMetricsW", CharSet = CharSet.Unicode)]
+			internal static extern bool GetTextMetrics(IntPtr hdc, out TEXTMETRIC tm);
+			// usp10: a SCRIPT_ITEM is two ints (iCharPos, SCRIPT_ANALYSIS), a SCRIPT_VISATTR a ushort,
+			// a GOFFSET two ints (du, dv).
+			[DllImport("usp10.dll")]
+			internal static extern int ScriptItemize(ushort[] chars, int count, int MaxItems, IntPtr control, IntPtr state, [Out] int[] items, out int nItems);
+			[DllImport("usp10.dll")]
+			internal static extern int ScriptLayout(int nRuns, byte[] levels, [Out] int[] VisualToLogical, int[] LogicalToVisual);
+			[DllImport("usp10.dll")]
+			internal static extern int ScriptShape(IntPtr hdc, ref IntPtr cache, ushort[] chars, int count, int MaxGlyphs, ref int analysis, [Out] ushort[] glyphs, [Out] ushort[] LogClust, [Out] ushort[] VisAttr, out int nGlyphs);
+			[DllImport("usp10.dll")]
+			internal static extern int ScriptPlace(IntPtr hdc, ref IntPtr cache, ushort[] glyphs, int count, ushort[] VisAttr, ref int analysis, [Out] int[] advance, [Out] int[] offset, int[] abc);
+			[DllImport("usp10.dll")]
+			internal static extern int ScriptFreeCache(ref IntPtr cache);
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
