@@ -149,6 +149,8 @@ namespace CalvoTia.PD
 			internal static extern IntPtr CreateCompatibleBitmap(IntPtr hdc, int width, int height);
 			[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
 			internal static extern int memcmp(byte[] b1, byte[] b2, int count);
+			[DllImport("gdi32.dll")]
+			internal static extern bool DeleteDC(IntPtr hdc);
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -57,6 +57,11 @@ namespace CalvoTia.PD
 			internal int TotalPages;
 			internal int[] pPageObj;
 			internal int StateCount;
+			internal byte[] line;	// the pending line, flushed to the stream StreamType selects
+			internal int LineLen;
+			internal char[] pContent;	// the page's content (StreamType 1)
+			internal int ContentLen;
+			internal int BufBase;	// file offset of buf[0]: above 0 once oFile took part of the document
 		}
 
 		//////////////////////////////
@@ -378,8 +383,13 @@ namespace CalvoTia.PD
 			internal uint BackColor;
 		}
 
+		// What a PDF "q" saves of the state the writer tracks.
 		internal class ClsState
 		{
+			internal float CurSx;
+			internal float CurSy;
+			internal float CurTx;
+			internal float CurTy;
 		}
 
 		internal class ClsPdfFont
