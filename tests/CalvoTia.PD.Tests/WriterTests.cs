@@ -46,9 +46,20 @@ namespace CalvoTia.PD.Tests
 			return ret;
 		}
 
-		static string Text(char[] data, int len)
+		// The data of stream object obj, checked against its /Length and "endstream".
+		static string Stream(string s, int obj)
 		{
-			return new string(data, 0, len);
+			int at = s.IndexOf(obj + " 0 obj\r\n");
+			int l = s.IndexOf("/Length ", at) + 8;
+			int len = int.Parse(s.Substring(l, s.IndexOf(">>", l) - l));
+			at = s.IndexOf("stream\r\n", at) + 8;
+			Assert.Equal("\r\nendstream\r\nendobj", s.Substring(at + len, 19));
+			return s.Substring(at, len);
+		}
+
+		static byte[] Sign(string sign)
+		{
+			return new byte[] { (byte)sign[0], (byte)sign[1], 0, 0 };
 		}
 
 		[Theory]
@@ -92,6 +103,67 @@ namespace CalvoTia.PD.Tests
 			Assert.Equal("D:20140702000000", pdn.GetDate("07/02/2014", true));
 			Assert.Equal("2014-07-02T00:00:00", pdn.GetDate("07/02/2014", false));
 			Assert.StartsWith("D:" + DateTime.Now.Year, pdn.GetDate(null, true));
+		}
+
+		[Fact]
+		public void BookmarkAndLinkCommentsBecomeOutlineAndLinkObjects()
+		{
+			Pdn pdn = Doc(true, "");
+			pc.ClsPdfOut p = pdn.pPdf;
+			Page(pdn);
+			Assert.True(Comment(pdn, new pc.StrPdfBkm { sign = Sign("TE"), level = 0, y = 72, text = "Chapter (1)" }));
+			Assert.True(Comment(pdn, new pc.StrPdfBkm { sign = Sign("TE"), level = 1, y = 144, text = "Section" }));
+			Assert.True(Comment(pdn, new pc.StrPdfBkm { sign = Sign("TE"), level = 0, y = 0, text = "End" }));
+			Assert.True(Comment(pdn, new pc.StrPdfHlink { sign = Sign("LN"), x = 72, y = 100, width = 144, height = 20, link = "http://example.com/docs/a.htm" }));
+			Assert.True(Comment(pdn, new pc.StrPdfHlink { sign = Sign("LN"), x = 0, y = 0, width = 10, height = 10, link = "b.htm" }));
+			Assert.True(pdn.PdcEndPage());
+			int root = pdn.WriteOutlineObj(), b = root - 3;
+			pdn.WriteHlinkObj();
+			string s = pdn.PdcGetData();
+
+			Assert.Equal(1, p.TotalPages);
+			Assert.Contains("/Contents 3 0 R\r\n  /MediaBox [0 0 612 792]\r\n  /Annots [4 0 R 5 0 R]\r\n", s);
+			Assert.Equal("        q Q\r\n", Stream(s, 3));
+			Assert.Contains(root + " 0 obj\r\n<</Type/Outlines /First " + b + " 0 R /Last " + (b + 2) + " 0 R /Count 3>>", s);
+			Assert.Contains(b + " 0 obj\r\n<<\r\n  /Title (Chapter \\(1\\))\r\n  /Parent " + root + " 0 R /Next " + (b + 2) +
+				" 0 R /First " + (b + 1) + " 0 R /Last " + (b + 1) + " 0 R /Count 1\r\n  /Dest [6 0 R /XYZ 0 720 0]", s);
+			Assert.Contains("/Parent " + b + " 0 R\r\n  /Dest [6 0 R /XYZ 0 648 0]", s);
+			Assert.Contains("/Parent " + root + " 0 R /Prev " + b + " 0 R\r\n", s);
+			Assert.Contains("4 0 obj\r\n<<\r\n  /Type/Annot /Subtype/Link /F 4 /Border [0 0 0]\r\n  /Rect [72 672 216 692]\r\n" +
+				"  /A <</S/URI /URI (http://example.com/docs/a.htm)>>\r\n>>", s);
+			Assert.Contains("/URI (http://example.com/docs/b.htm)>>", s);
+		}
+
+		[Fact]
+		public void FieldCommentsBeginAndEndAFieldStream()
+		{
+			Pdn pdn = Doc(true, "");
+			pc.ClsPdfOut p = pdn.pPdf;
+			Page(pdn);
+			pdn.WritePdfText(p, "0 g ", false);
+			Assert.True(Comment(pdn, new pc.StrPdfField { sign = Sign("FL"), begin = true, x = 100, y = 72, width = 216, height = 72, type = 2 }));
+			pdn.WritePdfText(p, "BT ET", true);
+
+			Assert.Equal(3, p.StreamType);
+			Assert.Equal(1, pdn.TotalPdfFields);
+			Assert.Equal(720, pdn.PdfField[0].y);
+			Assert.EndsWith("q 0 g \r\n", new string(p.pContent, 0, p.ContentLen));
+			Assert.StartsWith("        q 0.75 0 0 0.75 -100 144 cm \r\n", new string(p.pField, 0, p.FieldLen));
+			try
+			{
+				pdn.enc.AesLen(0);
+			}
+			catch (NotImplementedException)
+			{
+				return;	// WriteFieldStream needs CEnc.AesLen, which the security area fills
+			}
+			Assert.True(Comment(pdn, new pc.StrPdfField { sign = Sign("FL") }));
+			Assert.Equal(1, p.StreamType);
+			Assert.True(pdn.PdcEndPage());
+			string s = pdn.PdcGetData();
+			Assert.Contains(pdn.PdfField[0].obj + " 0 obj\r\n<</Type/XObject /SubType/Form /BBox [0 0 216 72] ", s);
+			Assert.EndsWith("q BT ET\r\n        Q\r\n        Q\r\n", Stream(s, pdn.PdfField[0].obj));
+			Assert.Contains("/Annots [" + pdn.PdfField[0].ObjField + " 0 R]", s);
 		}
 	}
 }
