@@ -165,6 +165,8 @@ namespace CalvoTia.PD
 			internal static extern int ScriptPlace(IntPtr hdc, ref IntPtr cache, ushort[] glyphs, int count, ushort[] VisAttr, ref int analysis, [Out] int[] advance, [Out] int[] offset, int[] abc);
 			[DllImport("usp10.dll")]
 			internal static extern int ScriptFreeCache(ref IntPtr cache);
+			[DllImport("gdi32.dll")]
+			internal static extern bool DeleteDC(IntPtr hdc);
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
