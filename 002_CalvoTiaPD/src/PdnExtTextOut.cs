@@ -758,6 +758,7 @@ namespace CalvoTia.PD
 				int  RectX=es.BoundsLeft;
 				int  RectY=es.BoundsTop;
 				WritePdfText(EOP,"q ",false);
+				PushState();
 				if(Escapement!=0)
 				{
 					SinE=(float)Math.Sin(Escapement*PI/180d);
@@ -789,6 +790,7 @@ namespace CalvoTia.PD
 				int  RectX=RecX;
 				int  RectY=RecY-tm.tmAscent;
 				WritePdfText(EOP,"q ",false);
+				PushState();
 				if(Escapement!=0)
 				{
 					SinE=(float)Math.Sin(Escapement*PI/180d);
