@@ -149,6 +149,10 @@ namespace CalvoTia.PD
 			internal static extern IntPtr CreateCompatibleBitmap(IntPtr hdc, int width, int height);
 			[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
 			internal static extern int memcmp(byte[] b1, byte[] b2, int count);
+			[DllImport("gdi32.dll")]
+			internal static extern IntPtr GetCurrentObject(IntPtr hdc, uint type);
+			[DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
+			internal static extern int GetObject(IntPtr obj, int count, int[] buffer);
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -126,6 +126,55 @@ namespace CalvoTia.PD
 			internal float val;
 		}
 
+		// EMR_BITBLT; EMR_STRETCHBLT and EMR_ALPHABLEND add cxSrc and cySrc after it, EMR_MASKBLT the
+		// mask (xMask, yMask, UsageMask, offBmiMask, cbBmiMask, offBitsMask, cbBitsMask). The
+		// offsets count from the record's start.
+		[StructLayout(LayoutKind.Sequential)]
+		internal struct StrBitBlt
+		{
+			internal int BoundsLeft;
+			internal int BoundsTop;
+			internal int BoundsRight;
+			internal int BoundsBottom;
+			internal int xDest;
+			internal int yDest;
+			internal int cxDest;
+			internal int cyDest;
+			internal uint rop;	// BLENDFUNCTION in EMR_ALPHABLEND
+			internal int xSrc;
+			internal int ySrc;
+			internal COp.XFORM XformSrc;
+			internal uint BkColorSrc;
+			internal uint UsageSrc;
+			internal int offBmiSrc;
+			internal int cbBmiSrc;
+			internal int offBitsSrc;
+			internal int cbBitsSrc;
+		}
+
+		[StructLayout(LayoutKind.Sequential)]
+		internal struct StrStretchDiBits
+		{
+			internal int BoundsLeft;
+			internal int BoundsTop;
+			internal int BoundsRight;
+			internal int BoundsBottom;
+			internal int xDest;
+			internal int yDest;
+			internal int xSrc;
+			internal int ySrc;
+			internal int cxSrc;
+			internal int cySrc;
+			internal int offBmiSrc;
+			internal int cbBmiSrc;
+			internal int offBitsSrc;
+			internal int cbBitsSrc;
+			internal uint UsageSrc;
+			internal uint rop;
+			internal int cxDest;
+			internal int cyDest;
+		}
+
 		//////////////////////////////
 		// GDI comments written by the caller; sign holds the two or three letter signature
 		//////////////////////////////
@@ -190,12 +239,18 @@ namespace CalvoTia.PD
 			internal int XparentColor;
 		}
 
+		// The JPEG file follows; x, y, width, height place it in the content stream's units (the
+		// metafile's device units).
 		[StructLayout(LayoutKind.Sequential)]
 		internal struct StrPdfJpeg
 		{
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
 			internal byte[] sign;
 			internal int length;
+			internal int x;
+			internal int y;
+			internal int width;
+			internal int height;
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -208,12 +263,18 @@ namespace CalvoTia.PD
 			internal int CellId;
 		}
 
+		// A packed DIB follows (header, colour table or masks, pixels); 32 bpp pixels carry straight
+		// alpha in their fourth byte. x, y, width, height as in StrPdfJpeg.
 		[StructLayout(LayoutKind.Sequential)]
 		internal struct StrPdfAlphaPict
 		{
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
 			internal byte[] sign;
 			internal int length;
+			internal int x;
+			internal int y;
+			internal int width;
+			internal int height;
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -418,6 +479,14 @@ namespace CalvoTia.PD
 			internal int obj;
 			internal int TerPict;
 			internal int SubPict;
+			internal int width;
+			internal int height;
+			internal int bits;	// bits per component
+			internal int comps;	// components of a JPEG picture; 0 when data holds pixels
+			internal byte[] palette;	// RGB triples of an indexed picture; null for DeviceRGB
+			internal byte[] data;	// rows of pixels, or the JPEG file
+			internal byte[] alpha;	// soft mask, a byte a pixel; null when opaque
+			internal int[] key;	// the /Mask colour key of the transparent colour; null when none
 		}
 
 		internal class ClsEmbedFile
