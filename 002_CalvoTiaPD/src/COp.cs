@@ -150,6 +150,8 @@ namespace CalvoTia.PD
 			[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
 			internal static extern int memcmp(byte[] b1, byte[] b2, int count);
 			[DllImport("gdi32.dll")]
+			internal static extern bool DeleteDC(IntPtr hdc);
+			[DllImport("gdi32.dll")]
 			internal static extern IntPtr GetCurrentObject(IntPtr hdc, uint type);
 			[DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
 			internal static extern int GetObject(IntPtr obj, int count, int[] buffer);
