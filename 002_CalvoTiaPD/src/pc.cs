@@ -244,8 +244,8 @@ namespace CalvoTia.PD
 			internal int XparentColor;
 		}
 
-		// The JPEG file follows; x, y, width, height place it in the content stream's units (the
-		// metafile's device units).
+		// The JPEG file follows. x, y (the top left), width, height place it in the units of the
+		// metafile being drawn (PdcDrawMetafile's DpiX, DpiY to the inch), without its transform.
 		[StructLayout(LayoutKind.Sequential)]
 		internal struct StrPdfJpeg
 		{
