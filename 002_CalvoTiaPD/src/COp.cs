@@ -167,6 +167,10 @@ namespace CalvoTia.PD
 			internal static extern int ScriptFreeCache(ref IntPtr cache);
 			[DllImport("gdi32.dll")]
 			internal static extern bool DeleteDC(IntPtr hdc);
+			[DllImport("gdi32.dll")]
+			internal static extern IntPtr GetCurrentObject(IntPtr hdc, uint type);
+			[DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
+			internal static extern int GetObject(IntPtr obj, int count, int[] buffer);
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
