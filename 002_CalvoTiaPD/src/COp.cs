@@ -151,6 +151,36 @@ namespace CalvoTia.PD
 			internal static extern int memcmp(byte[] b1, byte[] b2, int count);
 			[DllImport("gdi32.dll")]
 			internal static extern bool DeleteDC(IntPtr hdc);
+			[DllImport("gdi32.dll")]
+			internal static extern uint GetTextAlign(IntPtr hdc);
+			[DllImport("gdi32.dll")]
+			internal static extern uint GetTextColor(IntPtr hdc);
+			[DllImport("gdi32.dll")]
+			internal static extern uint GetBkColor(IntPtr hdc);
+			[DllImport("gdi32.dll")]
+			internal static extern int GetBkMode(IntPtr hdc);
+			[DllImport("gdi32.dll", EntryPoint = "GetTextMetricsW", CharSet = CharSet.Unicode)]
+			internal static extern bool GetTextMetrics(IntPtr hdc, out TEXTMETRIC tm);
+			[DllImport("gdi32.dll")]
+			internal static extern IntPtr GetCurrentObject(IntPtr hdc, uint type);
+			[DllImport("gdi32.dll", EntryPoint = "GetObjectW", CharSet = CharSet.Unicode)]
+			internal static extern int GetObject(IntPtr obj, int size, ref LOGFONT lf);
+			[DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
+			internal static extern int GetObject(IntPtr obj, int size, IntPtr buffer);
+			[DllImport("gdi32.dll", EntryPoint = "GetTextFaceW", CharSet = CharSet.Unicode)]
+			internal static extern int GetTextFace(IntPtr hdc, int count, System.Text.StringBuilder face);
+			[DllImport("gdi32.dll", EntryPoint = "GetTextExtentPoint32W")]
+			internal static extern bool GetTextExtentPoint32(IntPtr hdc, ushort[] str, int count, out SIZE size);
+			[DllImport("gdi32.dll")]
+			internal static extern bool LPtoDP(IntPtr hdc, [In, Out] OP_POINT[] pts, int count);
+			[DllImport("gdi32.dll")]
+			internal static extern bool GetWorldTransform(IntPtr hdc, ref XFORM xf);
+			[DllImport("gdi32.dll")]
+			internal static extern int GetPath(IntPtr hdc, [Out] OP_POINT[] pts, [Out] byte[] types, int count);
+			[DllImport("gdi32.dll")]
+			internal static extern int GetPolyFillMode(IntPtr hdc);
+			[DllImport("gdi32.dll")]
+			internal static extern int GetArcDirection(IntPtr hdc);
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

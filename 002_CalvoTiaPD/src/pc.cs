@@ -224,8 +224,21 @@ namespace CalvoTia.PD
 		[StructLayout(LayoutKind.Sequential)]
 		internal struct StrPdfShape
 		{
+			internal const int TypeLine = 0;	// from (x, y) to (x + width, y + height)
+			internal const int TypeRect = 1;
+			internal const int TypeEllipse = 2;	// in the box x, y, width, height
+
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
 			internal byte[] sign;
+			internal int type;
+			internal int x;	// logical units, as the drawing records
+			internal int y;
+			internal int width;
+			internal int height;
+			internal int LineWidth;	// 0: no outline
+			internal uint LineColor;
+			internal bool filled;
+			internal uint FillColor;
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -347,8 +360,13 @@ namespace CalvoTia.PD
 		//////////////////////////////
 		// Document tables
 		//////////////////////////////
+		// A brush that EMR_CREATEBRUSHINDIRECT made, at its index in the metafile's handle table.
 		internal class StrHandleTable
 		{
+			internal bool InUse;
+			internal uint style;	// BS_SOLID, BS_NULL or BS_HATCHED
+			internal uint color;
+			internal uint hatch;
 		}
 
 		internal struct StrMetaObject
@@ -436,9 +454,14 @@ namespace CalvoTia.PD
 			internal int FileSpecObj;
 		}
 
+		// A hatch tile, written as pattern /P<index>.
 		internal class ClsPatObject
 		{
 			internal int ObjNbr;
+			internal int hatch;	// HS_HORIZONTAL ... HS_DIAGCROSS
+			internal uint color;
+			internal uint BkColor;
+			internal bool opaque;	// the background is filled with BkColor
 		}
 
 		internal class ClsMcid
