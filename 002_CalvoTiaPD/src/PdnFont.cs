@@ -55,32 +55,15 @@ namespace CalvoTia.PD
 				return o;
 			}
 
-			// a stream object as WriteColorProfileObject writes one: deflated when compressing text,
-			// encrypted with the object's key
+			// a stream object, deflated when compressing text and encrypted with the object's key
 			int Stream(byte[] data, int len, string dict)
 			{
-				int o, olen = 0;
-				byte[] z = PropCompressText ? SsDeflate(data, len, out olen, false) : null;
-				if (z != null && olen > 0)
-				{
-					data = z;
-					len = olen;
-					dict += "/Filter/FlateDecode";
-				}
-				p.pResource = new char[len + 1];
-				for (o = 0; o < len; o++) p.pResource[o] = (char)data[o];
-				p.ResourceLen = len;
+				int o;
+				char[] c = new char[len];
+				for (o = 0; o < len; o++) c[o] = (char)data[o];
 				p.indents = 0;
 				o = BeginPdfObject();
-				WritePdfText(p, string.Format("<</Length {0}{1}>>", enc.AesLen(len), dict), true);
-				WritePdfTextCrLf(p, "stream", true);
-				if (encrypt && p.ResourceLen > 0)
-				{
-					if (DoAes) p.pResource = ReAlloc(p.pResource, p.ResourceLen + 32 + 1);
-					enc.EncryptString(p.pResource, ref p.ResourceLen, o, 0);
-				}
-				FlushPdfResource(p);
-				WritePdfText(p, "\r\nendstream", true);
+				WritePdfStream(o, dict + " ", c, len, PropCompressText);
 				EndPdfObject();
 				return o;
 			}

@@ -589,31 +589,19 @@ namespace CalvoTia.PD
 		private int WriteImageStream(ClsPdfPict pi, bool SoftMask, int SMaskObj)
 		{
 			ClsPdfOut p = pPdf;
-			byte[] data = (SoftMask) ? pi.alpha : pi.data, z;
-			char[] c;
-			int i, n, obj, len = data.Length, id = p.indents;
-			string s, filter = (pi.comps > 0 && !SoftMask) ? "/DCTDecode" : "";
+			byte[] data = (SoftMask) ? pi.alpha : pi.data;
+			char[] c = new char[data.Length], pal;
+			int i, n, obj, id = p.indents;
+			bool dct = pi.comps > 0 && !SoftMask;
+			string s;
 			StringBuilder sb;
 
-			if (filter == "")
-			{
-				z = SsDeflate(data, len, out n, false);
-				if (n > 0)
-				{
-					data = z;
-					len = n;
-					filter = "/FlateDecode";
-				}
-			}
-			// a char a byte, with room for the IV and padding of AES
-			p.pResource = new char[len + 33];
-			for (i = 0; i < len; i++)
-				p.pResource[i] = (char)data[i];
-			p.ResourceLen = len;
+			for (i = 0; i < data.Length; i++)
+				c[i] = (char)data[i];
 			p.StreamType = 0;
 			p.indents = 0;
 			obj = BeginPdfObject();
-			s = String.Format("<</Type/XObject /Subtype/Image /Width {0} /Height {1} /BitsPerComponent {2} /ColorSpace ",
+			s = String.Format("/Type/XObject /Subtype/Image /Width {0} /Height {1} /BitsPerComponent {2} /ColorSpace ",
 				pi.width, pi.height, (SoftMask) ? 8 : pi.bits);
 			if (SoftMask || pi.comps == 1)
 				s += "/DeviceGray";
@@ -624,29 +612,23 @@ namespace CalvoTia.PD
 			else
 			{
 				n = pi.palette.Length;
-				c = new char[n + 33];
+				pal = new char[n + 33];
 				for (i = 0; i < n; i++)
-					c[i] = (char)pi.palette[i];
+					pal[i] = (char)pi.palette[i];
 				if (encrypt)
-					enc.EncryptString(c, ref n, obj, 0);
+					enc.EncryptString(pal, ref n, obj, 0);
 				sb = new StringBuilder();
 				for (i = 0; i < n; i++)
-					sb.Append(ToHex((byte)c[i]));
+					sb.Append(ToHex((byte)pal[i]));
 				s += String.Format("[/Indexed /DeviceRGB {0} <{1}>]", pi.palette.Length / 3 - 1, sb);
 			}
 			if (!SoftMask && pi.key != null)
 				s += " /Mask [" + String.Join(" ", pi.key) + "]";
 			if (SMaskObj >= 0)
 				s += String.Format(" /SMask {0} 0 R", SMaskObj);
-			if (filter != "")
-				s += " /Filter " + filter;
-			s += String.Format(" /Length {0}>>", enc.AesLen(len));
-			WritePdfText(p, s, true);
-			WritePdfTextCrLf(p, "stream", true);
-			if (encrypt && len > 0)
-				enc.EncryptString(p.pResource, ref p.ResourceLen, obj, 0);
-			FlushPdfResource(p);
-			WritePdfText(p, "\r\nendstream", true);
+			if (dct)
+				s += " /Filter /DCTDecode";
+			WritePdfStream(obj, s + " ", c, c.Length, !dct);
 			EndPdfObject();
 			p.indents = id;
 			return obj;
