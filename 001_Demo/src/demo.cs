@@ -95,6 +95,7 @@ namespace Demo
             Cancel.Name = "Cancel";
             Cancel.TabIndex = 10;
             Cancel.Text = "Cancel";
+            Cancel.Click += Cancel_Click;
             // 
             // Purchase
             // 
@@ -190,6 +191,11 @@ namespace Demo
             // Display resulting pdf.
             System.Diagnostics.Process.Start(InputFile);
         }
+
+		private void Cancel_Click(object sender, System.EventArgs e)
+		{
+			Close();
+		}
 
 		private void Purchase_LinkClicked(object sender, 
 										  LinkLabelLinkClickedEventArgs ev)

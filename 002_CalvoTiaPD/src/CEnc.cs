@@ -71,6 +71,7 @@ namespace CalvoTia.PD
 				md5.TransformBlock(BitConverter.GetBytes(e.PermFlagsOrg), 0, 4, null, 0);	// low byte first
 				md5.TransformFinalBlock(e.FileId, 0, 16);
 				h = md5.Hash;
+				md5.Initialize();
 				if (rev >= 3)
 					for (i = 0; i < 50; i++)
 						h = md5.ComputeHash(h, 0, n);

@@ -156,7 +156,7 @@ namespace CalvoTia.PD
 			// usp10: a SCRIPT_ITEM is two ints (iCharPos, SCRIPT_ANALYSIS), a SCRIPT_VISATTR a ushort,
 			// a GOFFSET two ints (du, dv).
 			[DllImport("usp10.dll")]
-			internal static extern int ScriptItemize(ushort[] chars, int count, int MaxItems, IntPtr control, IntPtr state, [Out] int[] items, out int nItems);
+			internal static extern int ScriptItemize(ushort[] chars, int count, int MaxItems, IntPtr control, ref ushort state, [Out] int[] items, out int nItems);
 			[DllImport("usp10.dll")]
 			internal static extern int ScriptLayout(int nRuns, byte[] levels, [Out] int[] VisualToLogical, int[] LogicalToVisual);
 			[DllImport("usp10.dll")]

@@ -307,7 +307,7 @@ namespace CalvoTia.PD {
             p.indents = 0;
             obj = PdfField[FieldNo].obj = BeginPdfObject();
             string str;
-            str = string.Format("<</Type/XObject /SubType/Form /BBox [{0} {1} {2} {3}] /Resources {4} 0 R ", 0, 0, PdfField[FieldNo].width, PdfField[FieldNo].height, ObjResource);
+            str = string.Format("<</Type/XObject /Subtype/Form /BBox [{0} {1} {2} {3}] /Resources {4} 0 R ", 0, 0, PdfField[FieldNo].width, PdfField[FieldNo].height, ObjResource);
             WritePdfText(p, str, false);
             str = "";
             int tmplen;

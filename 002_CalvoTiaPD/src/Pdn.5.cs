@@ -146,12 +146,18 @@ namespace CalvoTia.PD
 				str = string.Format("/FontWeight {0}/O/Layout/StrikeOut/{1}", 
 					this.font[i].lFont.lfWeight, True((int)this.font[i].lFont.lfStrikeOut)?'Y':'N');
 				WritePdfText(pPdf, str, false);				
-				WritePdfText(pPdf, "/TextColor[", false);
-				WriteColor2((uint)mcid[i].TextColor, false, true);
-				WritePdfText(pPdf, "] ", false);
-				WritePdfText(pPdf, "/BackgroundColor[", false);
-				WriteColor2((uint)mcid[i].BkColor, false, true);
-				WritePdfText(pPdf, "] ", false);
+				// the colours of the first marked run in this font, if any
+				for(m=0; m<this.TotalMcids && this.mcid[m].FontId != i; m++)
+					;
+				if(m<this.TotalMcids)
+				{
+					WritePdfText(pPdf, "/TextColor[", false);
+					WriteColor2((uint)mcid[m].TextColor, false, true);
+					WritePdfText(pPdf, "] ", false);
+					WritePdfText(pPdf, "/BackgroundColor[", false);
+					WriteColor2((uint)mcid[m].BkColor, false, true);
+					WritePdfText(pPdf, "] ", false);
+				}
 				str = string.Format("/Italic/{0}", True((int)this.font[i].lFont.lfItalic)?'Y':'N');				
 				WritePdfText(pPdf, str, false);
 				str = string.Format("/Underline/{0}", True((int)this.font[i].lFont.lfUnderline)?'Y':'N');				

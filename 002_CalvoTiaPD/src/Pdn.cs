@@ -887,9 +887,9 @@ namespace CalvoTia.PD
 			EndPdfDict();
 			EndPdfObject();
 
-			// ObjMeta of -1 marks that no metadata object was written. That is the case for
-			// archival and accessible output.
-			if (!PdfA && !PdfA1b && !PdfUA)
+			// ObjMeta of -1 marks that no metadata object was written. Only archival and
+			// accessible output has one.
+			if (PdfA || PdfA1b || PdfUA)
 			{
 				ObjMeta = WriteMetaObject(PropAuthor, PropProducer, PropTitle, PropSubject, PropKeywords, PropCreDate, PropModDate);
 			}

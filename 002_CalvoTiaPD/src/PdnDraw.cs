@@ -113,6 +113,9 @@ namespace CalvoTia.PD
 			return (int)Math.Round(y / Math.Sqrt(CurXm.eM21 * CurXm.eM21 + CurXm.eM22 * CurXm.eM22));
 		}
 
+		// logical units to the inch of MM_LOMETRIC, MM_HIMETRIC, MM_LOENGLISH, MM_HIENGLISH and MM_TWIPS
+		static readonly int[] FixedMapModeUnits = { 254, 2540, 100, 1000, 1440 };
+
 		/// <summary>
 		/// Sets CurXm to the DC's transform from logical to device units, the world transform
 		/// followed by the window-to-viewport mapping, and writes it as "cm" when it is not the
@@ -120,11 +123,17 @@ namespace CalvoTia.PD
 		/// </summary>
 		internal bool WriteWorldTransform()
 		{
-			const int MM_ISOTROPIC = 7, MM_ANISOTROPIC = 8;
+			const int MM_LOMETRIC = 2, MM_TWIPS = 6, MM_ISOTROPIC = 7, MM_ANISOTROPIC = 8;
 			XFORM w = GetWorldTransform();
 			float sx = 1, sy = 1, m;
 			string s;
 
+			if (CurMapMode >= MM_LOMETRIC && CurMapMode <= MM_TWIPS)
+			{
+				// y grows upwards in the fixed map modes
+				sx = (float)MetaLogResX / FixedMapModeUnits[CurMapMode - MM_LOMETRIC];
+				sy = -(float)MetaLogResY / FixedMapModeUnits[CurMapMode - MM_LOMETRIC];
+			}
 			if (CurMapMode == MM_ISOTROPIC || CurMapMode == MM_ANISOTROPIC)
 			{
 				sx = (float)VpExtX / WinExtX;

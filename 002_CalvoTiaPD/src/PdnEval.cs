@@ -10,7 +10,7 @@ namespace CalvoTia.PD
 	public partial class Pdn : COp
 	{
 		// the HKCU key that keeps the first day of the trial
-		internal string EvalRegKey = @"Software\CalvoTia\PD";
+		internal const string EvalRegKey = @"Software\CalvoTia\PD";
 		const int EvalDays = 15;
 
 		/// <summary>

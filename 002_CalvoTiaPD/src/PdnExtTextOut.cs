@@ -406,7 +406,7 @@ namespace CalvoTia.PD
 						if(FontFile[FontDataFile].IsBold) Bold=false;
 						if(strcmpi(lf.lfFaceName,FontFile[FontDataFile].lFont.lfFaceName)==0 && lf.lfWeight>FW_REGULAR && !Bold)  
 						{
-							if(!Bold && lf.lfFaceName.IndexOf("Klavika")>0) {Bold=true;BoldPasses=6;}
+							if(!Bold && lf.lfFaceName.IndexOf("Klavika")>=0) {Bold=true;BoldPasses=6;}
 							if(!Bold && strcmpi(lf.lfFaceName,"Franklin Gothic Book")==0) 
 							{Bold=true;BoldPasses=6;}
 							if(!Bold && strcmpi(lf.lfFaceName,"Futura Lt BT")==0 && !PropEmbedFonts)

@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Text;
 using static CalvoTia.PD.pc;
@@ -24,55 +22,14 @@ namespace CalvoTia.PD
 			TEXTMETRIC tm;
 			IntPtr hf, hOld;
 			int i, j, k, n, obj, ObjDesc, ObjCid, ObjUni, fi, upm, head, at, ascent, descent, cap;
-			int[] w;
+			int[] w, cw = new int[1];
 			ushort[] gl;
 			byte[] d = null;
 			bool otf, fixd = false;
 			float angle = 0f;
 			string s, name, file = "";
-			StringBuilder sb;
-
-			// PDF name text: the face's UTF-8 bytes, spaces dropped, delimiters as #xx
-			string Name(string face, bool bold, bool italic)
-			{
-				string r = "";
-				foreach (byte b in Encoding.UTF8.GetBytes(face))
-				{
-					if (b > 0x20 && b < 0x7f && "()<>[]{}/%#".IndexOf((char)b) < 0) r += (char)b;
-					else if (b != 0x20) r += "#" + new string(ToHex(b));
-				}
-				if (bold || italic) r += "," + (bold ? "Bold" : "") + (italic ? "Italic" : "");
-				return r;
-			}
-
-			int Descriptor(string FontName, int flags, int x1, int y1, int x2, int y2, float angle, int ascent, int descent, int cap, int StemV)
-			{
-				int o = BeginPdfObject();
-				WritePdfText(p, string.Format("<</Type/FontDescriptor/FontName/{0}/Flags {1}", FontName, flags), true);
-				WritePdfText(p, string.Format("/FontBBox[{0} {1} {2} {3}]/ItalicAngle {4}/Ascent {5}/Descent {6}/CapHeight {7}/StemV {8}{9}>>",
-					x1, y1, x2, y2, FloatToStr(angle), ascent, descent, cap, StemV, file), true);
-				EndPdfObject();
-				return o;
-			}
-
-			// a stream object, deflated when compressing text and encrypted with the object's key
-			int Stream(byte[] data, int len, string dict)
-			{
-				int o;
-				char[] c = new char[len];
-				for (o = 0; o < len; o++) c[o] = (char)data[o];
-				p.indents = 0;
-				o = BeginPdfObject();
-				WritePdfStream(o, dict + " ", c, len, PropCompressText);
-				EndPdfObject();
-				return o;
-			}
-
-			// a big-endian short of the font file
-			int Val(int off)
-			{
-				return (short)FixShort(pc.MakeUshort(d, ref off));
-			}
+			char ansi;
+			StringBuilder sb = new StringBuilder();
 
 			if (!f.IsUnicode)
 			{
@@ -83,12 +40,19 @@ namespace CalvoTia.PD
 				hf = Win32.CreateFontIndirect(ref lf);
 				hOld = Win32.SelectObject(hDC, hf);
 				Win32.GetCharWidth(hDC, 32, 255, w);
+				// WinAnsiEncoding puts the Windows-1252 characters at 0x80-0x9F
+				for (i = 0x80; i < 0xa0; i++)
+				{
+					ansi = Encoding.GetEncoding(1252).GetChars(new byte[] { (byte)i })[0];
+					Win32.GetCharWidth(hDC, ansi, ansi, cw);
+					w[i - 32] = cw[0];
+				}
 				Win32.GetTextMetrics(hDC, out tm);
 				Win32.SelectObject(hDC, hOld);
 				Win32.DeleteObject(hf);
-				name = Name(f.typeface, lf.lfWeight > FW_REGULAR, lf.lfItalic != 0);
+				name = FontName(f.typeface, lf.lfWeight > FW_REGULAR, lf.lfItalic != 0);
 				// TMPF_FIXED_PITCH set means a variable pitch
-				ObjDesc = Descriptor(name, 32 | (lf.lfItalic != 0 ? 64 : 0) | ((tm.tmPitchAndFamily & 1) == 0 ? 1 : 0),
+				ObjDesc = WriteFontDescriptor(name, file, 32 | (lf.lfItalic != 0 ? 64 : 0) | ((tm.tmPitchAndFamily & 1) == 0 ? 1 : 0),
 					0, -tm.tmDescent, tm.tmMaxCharWidth, tm.tmAscent, lf.lfItalic != 0 ? -12f : 0f,
 					tm.tmAscent, -tm.tmDescent, tm.tmAscent - tm.tmInternalLeading, lf.lfWeight > FW_REGULAR ? 120 : 80);
 				obj = BeginPdfObject();
@@ -97,8 +61,8 @@ namespace CalvoTia.PD
 				WritePdfText(p, "/Widths[", false);
 				for (i = 0; i < 224; i += 16)
 				{
-					for (s = "", j = i; j < i + 16; j++) s += w[j] + " ";
-					WritePdfText(p, s, true);
+					for (sb.Length = 0, j = i; j < i + 16; j++) sb.Append(w[j]).Append(' ');
+					WritePdfText(p, sb.ToString(), true);
 				}
 				WritePdfText(p, "]>>", true);
 				EndPdfObject();
@@ -109,7 +73,7 @@ namespace CalvoTia.PD
 			for (i = 0; i < idx; i++) if (font[i].IsUnicode && font[i].FontFileIdx == fi) return font[i].obj;
 			ff = FontFile[fi];
 			otf = GetFontTablePtr(ff.FontData, "glyf", out n) == 0;
-			name = Name(ff.lFont.lfFaceName, ff.IsBold, ff.IsItalic);
+			name = FontName(ff.lFont.lfFaceName, ff.IsBold, ff.IsItalic);
 			if (PropEmbedFonts)
 			{
 				if (!otf)
@@ -119,7 +83,7 @@ namespace CalvoTia.PD
 					for (s = "+", i = 0, j = fi; i < 6; i++, j /= 26) s = (char)('A' + j % 26) + s;
 					name = s + name;
 				}
-				obj = Stream(ff.FontData, ff.FontDataSize, otf ? "/Subtype/OpenType" : "/Length1 " + ff.FontDataSize);
+				obj = WriteFontStream(ff.FontData, ff.FontDataSize, otf ? "/Subtype/OpenType" : "/Length1 " + ff.FontDataSize);
 				file = string.Format("/{0} {1} 0 R", otf ? "FontFile3" : "FontFile2", obj);
 			}
 
@@ -131,52 +95,53 @@ namespace CalvoTia.PD
 			if (PropEmbedFonts && !otf && PdfA1b && !PdfA2b && gl.Length > 0)
 			{
 				d = new byte[gl[gl.Length - 1] / 8 + 1];
-				foreach (ushort g in gl) d[g >> 3] |= (byte)(0x80 >> (g & 7));
-				file += string.Format("/CIDSet {0} 0 R", Stream(d, d.Length, ""));
+				for (i = 0; i < gl.Length; i++) d[gl[i] >> 3] |= (byte)(0x80 >> (gl[i] & 7));
+				file = string.Format("{0}/CIDSet {1} 0 R", file, WriteFontStream(d, d.Length, ""));
 			}
 
 			// ToUnicode: each glyph to the one to three chars it was drawn for
-			sb = new StringBuilder("/CIDInit /ProcSet findresource begin\n12 dict begin\nbegincmap\n");
+			sb.Length = 0;
+			sb.Append("/CIDInit /ProcSet findresource begin\n12 dict begin\nbegincmap\n");
 			sb.Append("/CIDSystemInfo <</Registry (Adobe) /Ordering (UCS) /Supplement 0>> def\n/CMapName /Adobe-Identity-UCS def\n/CMapType 2 def\n");
 			sb.Append("1 begincodespacerange\n<0000> <FFFF>\nendcodespacerange\n");
 			for (i = 0; i < ff.TotalGlyphs; )
 			{
-				s = "";
+				at = sb.Length;
 				for (n = 0; i < ff.TotalGlyphs && n < 100; i++)
 				{
 					if (ff.MapChar1[i] == 0 || ff.MapChar1[i] == 0xffff) continue;
-					s += string.Format("<{0:X4}> <{1:X4}", ff.glyph[i], ff.MapChar1[i]);
-					if (ff.MapChar2[i] != 0 && ff.MapChar2[i] != 0xffff) s += string.Format("{0:X4}", ff.MapChar2[i]);
-					if (ff.MapChar3[i] != 0 && ff.MapChar3[i] != 0xffff) s += string.Format("{0:X4}", ff.MapChar3[i]);
-					s += ">\n";
+					sb.AppendFormat("<{0:X4}> <{1:X4}", ff.glyph[i], ff.MapChar1[i]);
+					if (ff.MapChar2[i] != 0 && ff.MapChar2[i] != 0xffff) sb.AppendFormat("{0:X4}", ff.MapChar2[i]);
+					if (ff.MapChar3[i] != 0 && ff.MapChar3[i] != 0xffff) sb.AppendFormat("{0:X4}", ff.MapChar3[i]);
+					sb.Append(">\n");
 					n++;
 				}
-				if (n > 0) sb.Append(n + " beginbfchar\n" + s + "endbfchar\n");
+				if (n > 0) sb.Insert(at, n + " beginbfchar\n").Append("endbfchar\n");
 			}
 			sb.Append("endcmap\nCMapName currentdict /CMap defineresource pop\nend\nend\n");
 			d = Encoding.ASCII.GetBytes(sb.ToString());
-			ObjUni = Stream(d, d.Length, "");
+			ObjUni = WriteFontStream(d, d.Length, "");
 
 			// descriptor metrics from the font file, in 1000 units a em
 			d = ff.FontData;
 			head = GetFontTablePtr(d, "head", out n);
-			upm = (ushort)Val(head + 18);
+			upm = (ushort)FontShort(d, head + 18);
 			at = GetFontTablePtr(d, "hhea", out n);
-			ascent = MulDiv(Val(at + 4), 1000, upm);
-			descent = MulDiv(Val(at + 6), 1000, upm);
+			ascent = MulDiv(FontShort(d, at + 4), 1000, upm);
+			descent = MulDiv(FontShort(d, at + 6), 1000, upm);
 			cap = ascent;
 			at = GetFontTablePtr(d, "post", out n);
 			if (at > 0)
 			{
 				k = at + 4;
 				angle = FixLong((int)pc.MakeUint(d, ref k)) / 65536f;
-				fixd = Val(at + 12) != 0 || Val(at + 14) != 0;
+				fixd = FontShort(d, at + 12) != 0 || FontShort(d, at + 14) != 0;
 			}
 			at = GetFontTablePtr(d, "OS/2", out n);
-			if (at > 0 && Val(at) >= 2 && n >= 90) cap = MulDiv(Val(at + 88), 1000, upm);
-			ObjDesc = Descriptor(name, (ff.lFont.lfCharSet == 2 ? 4 : 32) | (ff.IsItalic ? 64 : 0) | (fixd ? 1 : 0),
-				MulDiv(Val(head + 36), 1000, upm), MulDiv(Val(head + 38), 1000, upm), MulDiv(Val(head + 40), 1000, upm),
-				MulDiv(Val(head + 42), 1000, upm), angle, ascent, descent, cap, ff.IsBold ? 120 : 80);
+			if (at > 0 && FontShort(d, at) >= 2 && n >= 90) cap = MulDiv(FontShort(d, at + 88), 1000, upm);
+			ObjDesc = WriteFontDescriptor(name, file, (ff.lFont.lfCharSet == 2 ? 4 : 32) | (ff.IsItalic ? 64 : 0) | (fixd ? 1 : 0),
+				MulDiv(FontShort(d, head + 36), 1000, upm), MulDiv(FontShort(d, head + 38), 1000, upm), MulDiv(FontShort(d, head + 40), 1000, upm),
+				MulDiv(FontShort(d, head + 42), 1000, upm), angle, ascent, descent, cap, ff.IsBold ? 120 : 80);
 
 			// widths of the glyphs in use, runs of consecutive ids as one entry
 			w = new int[gl.Length];
@@ -198,9 +163,10 @@ namespace CalvoTia.PD
 					i++;
 					continue;
 				}
-				s = gl[i] + "[";
-				for (j = i; j < gl.Length && w[j] >= 0 && gl[j] == gl[i] + (j - i); j++) s += MulDiv(w[j], 1000, 2048) + " ";
-				WritePdfText(p, s + "]", true);
+				sb.Length = 0;
+				sb.Append(gl[i]).Append('[');
+				for (j = i; j < gl.Length && w[j] >= 0 && gl[j] == gl[i] + (j - i); j++) sb.Append(MulDiv(w[j], 1000, 2048)).Append(' ');
+				WritePdfText(p, sb.Append(']').ToString(), true);
 				i = j;
 			}
 			WritePdfText(p, "]>>", true);
@@ -211,6 +177,60 @@ namespace CalvoTia.PD
 			WritePdfText(p, s, true);
 			EndPdfObject();
 			return obj;
+		}
+
+		/// <summary>
+		/// The PDF name text of a face: its UTF-8 bytes, spaces dropped, delimiters as #xx.
+		/// </summary>
+		string FontName(string face, bool bold, bool italic)
+		{
+			int i;
+			byte[] b = Encoding.UTF8.GetBytes(face);
+			StringBuilder r = new StringBuilder();
+
+			for (i = 0; i < b.Length; i++)
+			{
+				if (b[i] > 0x20 && b[i] < 0x7f && "()<>[]{}/%#".IndexOf((char)b[i]) < 0) r.Append((char)b[i]);
+				else if (b[i] != 0x20) r.Append('#').Append(ToHex(b[i]));
+			}
+			if (bold || italic) r.Append(',').Append(bold ? "Bold" : "").Append(italic ? "Italic" : "");
+			return r.ToString();
+		}
+
+		/// <summary>
+		/// Writes a font descriptor object; file holds its font file entries.
+		/// </summary>
+		int WriteFontDescriptor(string name, string file, int flags, int x1, int y1, int x2, int y2, float angle, int ascent, int descent, int cap, int StemV)
+		{
+			int o = BeginPdfObject();
+			WritePdfText(pPdf, string.Format("<</Type/FontDescriptor/FontName/{0}/Flags {1}", name, flags), true);
+			WritePdfText(pPdf, string.Format("/FontBBox[{0} {1} {2} {3}]/ItalicAngle {4}/Ascent {5}/Descent {6}/CapHeight {7}/StemV {8}{9}>>",
+				x1, y1, x2, y2, FloatToStr(angle), ascent, descent, cap, StemV, file), true);
+			EndPdfObject();
+			return o;
+		}
+
+		/// <summary>
+		/// A stream object, deflated when compressing text and encrypted with the object's key.
+		/// </summary>
+		int WriteFontStream(byte[] data, int len, string dict)
+		{
+			int o;
+			char[] c = new char[len];
+			for (o = 0; o < len; o++) c[o] = (char)data[o];
+			pPdf.indents = 0;
+			o = BeginPdfObject();
+			WritePdfStream(o, dict + " ", c, len, PropCompressText);
+			EndPdfObject();
+			return o;
+		}
+
+		/// <summary>
+		/// A big-endian short of the font file d at off.
+		/// </summary>
+		int FontShort(byte[] d, int off)
+		{
+			return (short)FixShort(pc.MakeUshort(d, ref off));
 		}
 
 		/// <summary>
@@ -331,8 +351,9 @@ namespace CalvoTia.PD
 			byte[] levels;
 			ushort[] chars, gl, clust, va;
 			IntPtr sc = IntPtr.Zero;
+			ushort state = 1;	// SCRIPT_STATE: a right-to-left paragraph level
 
-			if (count <= 0 || Win32.ScriptItemize(line, count, count + 1, IntPtr.Zero, IntPtr.Zero, items, out nItems) != 0) return 0;
+			if (count <= 0 || Win32.ScriptItemize(line, count, count + 1, IntPtr.Zero, ref state, items, out nItems) != 0) return 0;
 			// runs in visual order by their bidi levels (the low 5 bits of the SCRIPT_STATE word)
 			levels = new byte[nItems];
 			VisualToLogical = new int[nItems];

@@ -134,12 +134,12 @@ namespace CalvoTia.PD
 			float[] v = new float[10];
 			int i, idx;
 
-			if ((flags & 0x0800) != 0 || mo.data == null)	// relative points are not handled
+			if (True(flags & 0x0800) || mo.data == null)	// relative points are not handled
 				return false;
 			for (i = 0; i < 4; i++)
 				v[i] = ReadFloat(IntPtrOffset(pData, 8 + 4 * i));
 			for (i = 0; i < 6; i++)
-				v[4 + i] = ((flags & 0x4000) != 0) ? Marshal.ReadInt16(pData, 28 + 2 * i) : ReadFloat(IntPtrOffset(pData, 28 + 4 * i));
+				v[4 + i] = True(flags & 0x4000) ? Marshal.ReadInt16(pData, 28 + 2 * i) : ReadFloat(IntPtrOffset(pData, 28 + 4 * i));
 			if ((idx = FindPict()) < 0)
 			{
 				if ((pi = ReadMetaImage(mo)) == null)
@@ -247,7 +247,9 @@ namespace CalvoTia.PD
 					pi.data = d;
 				}
 			}
-			if (pi.alpha != null && (Array.TrueForAll(pi.alpha, a => a == 255) || (PdfA1b && !PdfA2b)))
+			for (i = 0; pi.alpha != null && i < pi.alpha.Length && pi.alpha[i] == 255; i++)
+				;
+			if (pi.alpha != null && (i == pi.alpha.Length || (PdfA1b && !PdfA2b)))
 				pi.alpha = null;
 			pi.TerPict = TerPictId;
 			pi.SubPict = SubPictId;
@@ -337,8 +339,8 @@ namespace CalvoTia.PD
 
 		/// <summary>
 		/// A DIB, header at hoff and pixels at boff (or just after the colour table when boff &lt; 0),
-		/// as an unpacked picture (see ReadPixels); BI_JPEG and BI_PNG pixels are an image file. Null
-		/// for what is not handled (RLE, other depths) or does not fit in d.
+		/// as an unpacked picture (see ReadPixels). Null for what is not handled (RLE, JPEG, PNG,
+		/// other depths) or does not fit in d.
 		/// </summary>
 		private ClsPdfPict ReadDib(byte[] d, int hoff, int boff)
 		{
@@ -369,8 +371,6 @@ namespace CalvoTia.PD
 				n = 1 << bpp;
 			if (boff < 0)
 				boff = po + 4 * n;
-			if (comp == 4 || comp == 5)
-				return ReadImageFile(d, boff);
 			if ((comp != 0 && comp != 3) || (bpp != 1 && bpp != 4 && bpp != 8 && bpp != 16 && bpp != 24 && bpp != 32)
 				|| boff + (pi.width * bpp + 31) / 32 * 4 * pi.height > d.Length)
 				return null;
@@ -404,7 +404,7 @@ namespace CalvoTia.PD
 				return ReadImageFile(mo.data, 0);
 			pi.width = mo.PixelWidth;
 			pi.height = mo.PixelHeight;
-			if ((mo.PixelFormat & 0x10000) != 0)	// PixelFormatIndexed
+			if (True(mo.PixelFormat & 0x10000))	// PixelFormatIndexed
 			{
 				n = BitConverter.ToInt32(mo.data, 4);
 				pi.palette = new byte[3 * n];
@@ -428,13 +428,13 @@ namespace CalvoTia.PD
 				gm = 0x3e0;
 				bm = 0x1f;
 			}
-			if ((mo.PixelFormat & 0x100000) != 0 || (bpp != 1 && bpp != 4 && bpp != 8 && bpp != 16 && bpp != 24 && bpp != 32)
+			if (True(mo.PixelFormat & 0x100000) || (bpp != 1 && bpp != 4 && bpp != 8 && bpp != 16 && bpp != 24 && bpp != 32)
 				|| off + mo.stride * pi.height > mo.data.Length)
 				return null;
 			ReadPixels(pi, mo.data, off, mo.stride, false, bpp, rm, gm, bm);
-			if ((mo.PixelFormat & 0x40000) == 0)	// no PixelFormatAlpha
+			if (False(mo.PixelFormat & 0x40000))	// no PixelFormatAlpha
 				pi.alpha = null;
-			else if ((mo.PixelFormat & 0x80000) != 0)	// PixelFormatPAlpha
+			else if (True(mo.PixelFormat & 0x80000))	// PixelFormatPAlpha
 				Unpremultiply(pi);
 			return pi;
 		}
@@ -483,7 +483,7 @@ namespace CalvoTia.PD
 		{
 			if (m == 0)
 				return 0;
-			for (; (m & 1) == 0; m >>= 1)
+			for (; False(m & 1); m >>= 1)
 				v >>= 1;
 			return (byte)((v & m) * 255 / m);
 		}

@@ -440,27 +440,34 @@ namespace CalvoTia.PD
 		internal int WriteMetaObject(string author, string producer, string title, string subject, string keywords, string CreDate, string ModDate)
 		{
 			int i, obj;
-			string s;
+			string s, id = "";
 			byte[] d;
 			char[] data;
 
+			// the PDF/A part and conformance level, and the PDF/UA part
+			if (PdfA1b)
+				id = String.Format("<pdfaid:part>{0}</pdfaid:part>\n<pdfaid:conformance>{1}</pdfaid:conformance>\n",
+					PdfA3 ? 3 : (PdfA2b ? 2 : 1), PdfA && !PdfA2b ? "A" : "B");
+			if (PdfUA)
+				id += "<pdfuaid:part>1</pdfuaid:part>\n";
 			s = String.Format("<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>\n" +
 				"<x:xmpmeta xmlns:x=\"adobe:ns:meta/\">\n" +
 				"<rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">\n" +
 				"<rdf:Description rdf:about=\"\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\" " +
-				"xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" xmlns:pdf=\"http://ns.adobe.com/pdf/1.3/\">\n" +
+				"xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" xmlns:pdf=\"http://ns.adobe.com/pdf/1.3/\" " +
+				"xmlns:pdfaid=\"http://www.aiim.org/pdfa/ns/id/\" xmlns:pdfuaid=\"http://www.aiim.org/pdfua/ns/id/\">\n" +
 				"<dc:format>application/pdf</dc:format>\n" +
 				"<dc:title><rdf:Alt><rdf:li xml:lang=\"x-default\">{0}</rdf:li></rdf:Alt></dc:title>\n" +
 				"<dc:creator><rdf:Seq><rdf:li>{1}</rdf:li></rdf:Seq></dc:creator>\n" +
 				"<dc:description><rdf:Alt><rdf:li xml:lang=\"x-default\">{2}</rdf:li></rdf:Alt></dc:description>\n" +
 				"<pdf:Producer>{3}</pdf:Producer>\n<pdf:Keywords>{4}</pdf:Keywords>\n" +
 				"<xmp:CreatorTool>{5}</xmp:CreatorTool>\n<xmp:CreateDate>{6}</xmp:CreateDate>\n" +
-				"<xmp:ModifyDate>{7}</xmp:ModifyDate>\n</rdf:Description>\n</rdf:RDF>\n</x:xmpmeta>\n" +
+				"<xmp:ModifyDate>{7}</xmp:ModifyDate>\n{8}</rdf:Description>\n</rdf:RDF>\n</x:xmpmeta>\n" +
 				"<?xpacket end=\"w\"?>",
 				SecurityElement.Escape(title ?? ""), SecurityElement.Escape(author ?? ""),
 				SecurityElement.Escape(subject ?? ""), SecurityElement.Escape(producer ?? ""),
 				SecurityElement.Escape(keywords ?? ""), SecurityElement.Escape(creator),
-				GetDate(CreDate, false), GetDate(ModDate, false));
+				GetDate(CreDate, false), GetDate(ModDate, false), id);
 			d = Encoding.UTF8.GetBytes(s);
 			data = new char[d.Length];
 			for (i = 0; i < d.Length; i++)

@@ -286,12 +286,11 @@ namespace CalvoTia.PD
 		internal struct StrPdfShape
 		{
 			internal const int TypeLine = 0;	// from (x, y) to (x + width, y + height)
-			internal const int TypeRect = 1;
 			internal const int TypeEllipse = 2;	// in the box x, y, width, height
 
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
 			internal byte[] sign;
-			internal int type;
+			internal int type;	// any other type is a rectangle
 			internal int x;	// logical units, as the drawing records
 			internal int y;
 			internal int width;
@@ -831,17 +830,10 @@ namespace CalvoTia.PD
 
 		internal struct StrPost
 		{
-			internal uint ItalicAngle;
-
 			internal static StrPost FromByteArray(byte[] data, int offset, out bool valid)
 			{
-				StrPost post = new StrPost();
 				valid = offset > 0 && offset + 32 <= data.Length;
-				if (!valid)
-					return post;
-				int idx = offset + 4;
-				post.ItalicAngle = MakeUint(data, ref idx);
-				return post;
+				return new StrPost();
 			}
 		}
 	}

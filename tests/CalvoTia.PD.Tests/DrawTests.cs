@@ -98,7 +98,7 @@ namespace CalvoTia.PD.Tests
 			Assert.StartsWith("1 0 0 rg 20 -5 m 20 -2.23858 15.52285 0 10 0 c ", s);
 			Assert.EndsWith(" 20 -5 c h f \r\n", s);
 
-			Assert.True(pdn.WriteShape(new pc.StrPdfShape { type = pc.StrPdfShape.TypeRect, x = 5, y = 6, width = 7, height = 8, LineWidth = 1 }));
+			Assert.True(pdn.WriteShape(new pc.StrPdfShape { type = 1, x = 5, y = 6, width = 7, height = 8, LineWidth = 1 }));
 			Assert.Equal("1 w 0 J 0 j 0 0 0 RG 5 -6 7 -8 re S \r\n", pdn.ContentOf());
 		}
 	}

@@ -121,26 +121,42 @@ namespace CalvoTia.PD.Tests
 			}
 		}
 
+		// the trial's own record: a day so many days ago, or none for null
+		static void FirstUse(int? days)
+		{
+			using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Pdn.EvalRegKey))
+				if (days.HasValue)
+					k.SetValue("FirstUse", DateTime.Today.AddDays(-days.Value).ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
+				else
+					k.DeleteValue("FirstUse", false);
+		}
+
 		[Fact]
 		public void TrialIsCountedFromTheFirstUse()
 		{
 			Pdn pdn = new Pdn();
-			pdn.EvalRegKey = @"Software\CalvoTia.PD.Tests";
+			pdn.InWebServer = true;
+			object saved = Registry.GetValue(@"HKEY_CURRENT_USER\" + Pdn.EvalRegKey, "FirstUse", null);
 			try
 			{
+				FirstUse(null);
 				Assert.True(pdn.DrawEval());	// first use: recorded today
 				Assert.Equal(0, pdn.EvalDaysUsed);
 				Assert.Equal(15, pdn.EvalDaysRemaining);
-				using (RegistryKey k = Registry.CurrentUser.CreateSubKey(pdn.EvalRegKey))
-					k.SetValue("FirstUse", DateTime.Today.AddDays(-4).ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
+				FirstUse(4);
 				Assert.True(pdn.DrawEval());
 				Assert.Equal(4, pdn.EvalDaysUsed);
 				Assert.Equal(11, pdn.EvalDaysRemaining);
 				Assert.False(pdn.expired);
+				FirstUse(15);
+				Assert.False(pdn.DrawEval());
+				Assert.True(pdn.expired);
 			}
 			finally
 			{
-				Registry.CurrentUser.DeleteSubKeyTree(pdn.EvalRegKey, false);
+				FirstUse(null);
+				if (saved != null)
+					Registry.SetValue(@"HKEY_CURRENT_USER\" + Pdn.EvalRegKey, "FirstUse", saved);
 			}
 		}
 	}

@@ -153,9 +153,37 @@ namespace CalvoTia.PD.Tests
 			Assert.Equal(1, p.StreamType);
 			Assert.True(pdn.PdcEndPage());
 			string s = pdn.PdcGetData();
-			Assert.Contains(pdn.PdfField[0].obj + " 0 obj\r\n<</Type/XObject /SubType/Form /BBox [0 0 216 72] ", s);
+			Assert.Contains(pdn.PdfField[0].obj + " 0 obj\r\n<</Type/XObject /Subtype/Form /BBox [0 0 216 72] ", s);
 			Assert.EndsWith("q BT ET\r\n        Q\r\n        Q\r\n", Stream(s, pdn.PdfField[0].obj));
 			Assert.Contains("/Annots [" + pdn.PdfField[0].ObjField + " 0 R]", s);
+		}
+
+		[Fact]
+		public void ArchivalMetadataNamesItsLevel()
+		{
+			Pdn pdn = Doc(true, "");
+			// PdcStartDoc's cascade for PDF/A-2b, with PDF/UA
+			pdn.PdfA2b = pdn.PdfA = pdn.PdfA1b = pdn.PdfUA = true;
+			int obj = pdn.WriteMetaObject("A", "P", "T", "S", "K", null, null);
+			Assert.Contains("<pdfaid:part>2</pdfaid:part>\n<pdfaid:conformance>B</pdfaid:conformance>\n<pdfuaid:part>1</pdfuaid:part>\n</rdf:Description>",
+				Stream(pdn.PdcGetData(), obj));
+		}
+
+		[Fact]
+		public void FontAttributesTakeTheColoursOfTheirOwnRuns()
+		{
+			Pdn pdn = Doc(true, "");
+			// font 0 only drawn by glyph index, so no marked run uses it; one red run in font 1
+			pdn.font = new[] { new pc.ClsPdfFont(), new pc.ClsPdfFont(), null };
+			pdn.font[0].lFont.lfFaceName = "Liberation Sans";
+			pdn.font[1].lFont.lfFaceName = "Liberation Serif";
+			pdn.TotalFonts = 2;
+			pdn.mcid = new pc.ClsMcid[] { new pc.ClsMcid { FontId = 1, TextColor = 0xff, BkColor = 0xffffff, PointSize2 = 24 }, null, null };
+			pdn.TotalMcids = 1;
+			pdn.WriteStructTreeObject();
+			string s = pdn.PdcGetData();
+			Assert.DoesNotContain("/TextColor", s.Substring(0, pdn.pPdf.pObjectLoc[pdn.font[1].AttribObj - 1]));
+			Assert.Contains("(LiberationSerif)\r\n /FontSize 12 /FontStyle/Normal /FontWeight 0/O/Layout/StrikeOut/N/TextColor[1 0 0] /BackgroundColor[1 1 1] /Italic", s);
 		}
 	}
 }
