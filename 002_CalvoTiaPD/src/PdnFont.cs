@@ -52,7 +52,7 @@ namespace CalvoTia.PD
 				Win32.DeleteObject(hf);
 				name = FontName(f.typeface, lf.lfWeight > FW_REGULAR, lf.lfItalic != 0);
 				// TMPF_FIXED_PITCH set means a variable pitch
-				ObjDesc = WriteFontDescriptor(name, file, 32 | (lf.lfItalic != 0 ? 64 : 0) | ((tm.tmPitchAndFamily & 1) == 0 ? 1 : 0),
+				ObjDesc = WriteFontDescriptor(name, "", 32 | (lf.lfItalic != 0 ? 64 : 0) | ((tm.tmPitchAndFamily & 1) == 0 ? 1 : 0),
 					0, -tm.tmDescent, tm.tmMaxCharWidth, tm.tmAscent, lf.lfItalic != 0 ? -12f : 0f,
 					tm.tmAscent, -tm.tmDescent, tm.tmAscent - tm.tmInternalLeading, lf.lfWeight > FW_REGULAR ? 120 : 80);
 				obj = BeginPdfObject();
