@@ -311,6 +311,7 @@ namespace Demo
             F1.Dispose();
             F2.Dispose();
             F2B.Dispose();
+            F3.Dispose();
         }
 
         private bool PrintSignature(Graphics gr, Font font, int x, int y)

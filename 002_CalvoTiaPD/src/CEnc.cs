@@ -150,13 +150,13 @@ namespace CalvoTia.PD
 		}
 
 		/// <summary>
-		/// The PKCS#7 signature (adbe.pkcs7.sha1: the SHA-1 digest of the two ranges inside the
-		/// SignedData) with the certificate whose subject holds CertName in the user's store.
+		/// The detached PKCS#7 signature (adbe.pkcs7.detached: a SHA-256 digest of the two ranges)
+		/// with the certificate whose subject holds CertName in the user's store.
 		/// Returns null and SigLen 0 when there is no such certificate or signing fails.
 		/// </summary>
 		internal byte[] HashAndSign(byte[] buf1, int off1, int len1, byte[] buf2, int off2, int len2, out int SigLen, string CertName)
 		{
-			byte[] hash, sig = null;
+			byte[] data, sig = null;
 			X509Store store;
 			X509Certificate2Collection certs;
 			SigLen = 0;
@@ -169,17 +169,13 @@ namespace CalvoTia.PD
 				{
 					if (!cert.HasPrivateKey)
 						continue;
-					using (SHA1 sha = SHA1.Create())
-					{
-						sha.TransformBlock(buf1, off1, len1, null, 0);
-						if (buf2 != null)
-							sha.TransformBlock(buf2, off2, len2, null, 0);
-						sha.TransformFinalBlock(new byte[0], 0, 0);
-						hash = sha.Hash;
-					}
-					SignedCms cms = new SignedCms(new ContentInfo(hash), false);
+					data = new byte[len1 + (buf2 != null ? len2 : 0)];
+					Array.Copy(buf1, off1, data, 0, len1);
+					if (buf2 != null)
+						Array.Copy(buf2, off2, data, len1, len2);
+					SignedCms cms = new SignedCms(new ContentInfo(data), true);
 					CmsSigner signer = new CmsSigner(cert);
-					signer.DigestAlgorithm = new Oid("1.3.14.3.2.26");	// SHA-1
+					signer.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");	// SHA-256
 					cms.ComputeSignature(signer);
 					sig = cms.Encode();
 					SigLen = sig.Length;

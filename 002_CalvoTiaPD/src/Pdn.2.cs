@@ -492,7 +492,7 @@ for (i = 0; i < TotalPdfFields; i++)
    WritePdfDict("M", PdfField[i].DateTime, 0, true, ObjSign);
    FlushPdfLine(p);
 
-   WritePdfText(p, "/SubFilter/adbe.pkcs7.sha1", true);
+   WritePdfText(p, "/SubFilter/adbe.pkcs7.detached", true);
    p.indents -= 2;
    WritePdfText(p, ">>", true);
    EndPdfObject();

@@ -66,6 +66,7 @@ namespace CalvoTia.PD {
                 off += 4;
                 MetaObject[idx].BitmapType = ReadRecordInt(pData, off, DataSize);
                 off += 4;
+                MetaObject[idx].MetaType = 0;
 
 
                 SubData = IntPtrOffset(pData, off);
@@ -87,8 +88,6 @@ namespace CalvoTia.PD {
             }
             if (SubDataSize > 0) {
                 int hdroffset = 0;
-                // MetaType is not set on the bitmap path, so this test sees whatever value the
-                // slot already holds.
                 if (MetaObject[idx].MetaType == 0x02)
                     hdroffset = 22;
 
@@ -181,15 +180,16 @@ namespace CalvoTia.PD {
                 off += 4;
                 off = SkipRecordItems(off, count, 4, DataSize);
             }
+            // Custom start and end caps lead with their size in bytes.
             if (True(PenDataFlags & (1 << 11))) {
                 count = ReadRecordInt(pData, off, DataSize);
                 off += 4;
-                off = SkipRecordItems(off, count, 4, DataSize);
+                off = SkipRecordItems(off, count, 1, DataSize);
             }
             if (True(PenDataFlags & (1 << 12))) {
                 count = ReadRecordInt(pData, off, DataSize);
                 off += 4;
-                off = SkipRecordItems(off, count, 4, DataSize);
+                off = SkipRecordItems(off, count, 1, DataSize);
             }
 
             return off;
@@ -217,12 +217,12 @@ namespace CalvoTia.PD {
                 off += 4;
                 int TextureDataWrapMode = ReadRecordInt(pData, off, DataSize);
                 off+=4;
-                // The image is parsed into the same slot, so one MetaObject entry can carry both
-                // brush and image fields.
+                // The image, after the optional transform, is parsed into the same slot, so one
+                // MetaObject entry can carry both brush and image fields.
                 if (True(TextureDataFlags & (1 << 1))) {
                     off += 24;
-                    off=DoImageObject(flags, idx, pData, DataSize, off);
                 }
+                off=DoImageObject(flags, idx, pData, DataSize, off);
             }
 
             return off;
@@ -510,6 +510,7 @@ namespace CalvoTia.PD {
                                     WritePdfText(p, "W* n ", true);
                                 }
                             }
+                            xm.Dispose();
                         }
                         Marshal.FreeCoTaskMem(pStdRgn);
                     }

@@ -334,6 +334,7 @@ public partial class Pdn : COp {
       pc.StrPost strPost = pc.StrPost.FromByteArray(FontData, fontTablePtr1, out validData2);
       if (!validData2)
         return false;
+      IsItalic = strPost.italicAngle != 0U;
     }
     return true;
   }
@@ -345,7 +346,7 @@ public partial class Pdn : COp {
   internal int FontFileExists(byte[] FontData, int FontDataSize, COp.LOGFONT lFont, bool release) {
     for (int i = 0; i < this.TotalFontFiles; ++i) {
       if (this.FontFile[i].FontDataSize == FontDataSize && this.FontFile[i].lFont.lfCharSet == lFont.lfCharSet && Pdn.MemCmp(this.FontFile[i].FontData, FontData, FontDataSize) == 0) {
-        if (this.ExtFontId >= 0 && this.FontFile[i].TotalExtFonts + 1 < Pdn.MAX_EXT_FONTS) {
+        if (this.ExtFontId >= 0 && this.FontFile[i].TotalExtFonts < Pdn.MAX_EXT_FONTS) {
           int index;
           for (index = 0; index < this.FontFile[i].TotalExtFonts && this.FontFile[i].ExtFont[index] != this.ExtFontId; ++index)
             ;
@@ -397,8 +398,8 @@ public partial class Pdn : COp {
     strArray[num5] = "maxp";
     int num6 = num5 + 1;
     strArray[num6] = "cvt ";
-    // cvt, prep and fpgm are optional. The index advances only when the table exists; otherwise
-    // the next name overwrites the slot.
+    // cvt, prep, OS/2, post and fpgm are optional. The index advances only when the table exists;
+    // otherwise the next name overwrites the slot.
     int fontDataSize1 = (int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num6]), 0U, IntPtr.Zero, 0U);
     if (fontDataSize1 != -1)
       ++num6;
@@ -411,9 +412,13 @@ public partial class Pdn : COp {
     strArray[num7] = "hmtx";
     int num8 = num7 + 1;
     strArray[num8] = "OS/2";
-    int num9 = num8 + 1;
+    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num8]), 0U, IntPtr.Zero, 0U) != -1)
+      ++num8;
+    int num9 = num8;
     strArray[num9] = "post";
-    int num10 = num9 + 1;
+    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num9]), 0U, IntPtr.Zero, 0U) != -1)
+      ++num9;
+    int num10 = num9;
     strArray[num10] = "fpgm";
     int fontDataSize3 = (int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num10]), 0U, IntPtr.Zero, 0U);
     if (fontDataSize3 != -1)

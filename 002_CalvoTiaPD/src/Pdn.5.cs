@@ -196,7 +196,7 @@ namespace CalvoTia.PD
 					str = string.Format("/EndIndent {0}/O/Layout/SpaceAfter {1}/SpaceBefore {2}/StartIndent {3}/TextAlign/{4}/TextIndent {5}/WritingMode /{6}",
 						FloatToStr((float)ele[i].RightIndent/20.0f),
 						FloatToStr((float)ele[i].SpaceAfter/20.0f),
-						FloatToStr(ele[i].SpaceBefore),
+						FloatToStr((float)ele[i].SpaceBefore/20.0f),
 						FloatToStr((float)ele[i].LeftIndent/20.0f + (float)ele[i].FirstIndent/20.0f),
 						sType,
 						FloatToStr((float)ele[i].LeftIndent/20.0f),
@@ -463,8 +463,8 @@ namespace CalvoTia.PD
 						WritePdfText(pPdf, ">>", false);							
 					}
 				}
-				// Top-level elements hang directly under the Part.
-				if(ele[i].level==0 && ele[i].parent<0) str = string.Format("/P {0} 0 R ", oPart);
+				// Top-level elements and those with no parent hang directly under the Part.
+				if(ele[i].level==0 || ele[i].parent<0) str = string.Format("/P {0} 0 R ", oPart);
 				else str = string.Format("/P {0} 0 R ", op + ele[i].parent);
 				WritePdfText(pPdf, str, false);	
 				WritePdfText(pPdf, ">>", false);				
@@ -538,7 +538,7 @@ namespace CalvoTia.PD
 
 			oj = BeginPdfObject();
 			str = string.Format("<</K {0} 0 R/Type/StructTreeRoot /ParentTree {1} 0 R /ParentTreeNextKey {2}>>",					
-				oid, id, pPdf.TotalPages);
+				oid, id, idx);
 			WritePdfText(pPdf, str, true);
 		
 			EndPdfObject();
@@ -852,7 +852,8 @@ namespace CalvoTia.PD
 				// Glyph numbers at or past maxp numGlyphs get width -1.
 				if(maxglf >= k) 
 				{					
-					pGlyphWidth[i] = -1;
+					if(ReverseOrder) pGlyphWidth[count-1-i] = -1;
+					else pGlyphWidth[i] = -1;
 					continue;
 				}
 

@@ -750,9 +750,6 @@ namespace CalvoTia.PD
 			PdcFlags = PdcInitFlags;
 			Assembly asm = Assembly.GetExecutingAssembly();
 			Version ver = asm.GetName().Version;
-			// The assembly version is appended to the creator string on every call. A second start
-			// on the same instance appends it again.
-			creator += ver.ToString();
 
 			// These are working copies, so the cascade below leaves the public compliance
 			// properties exactly as the caller set them.
@@ -883,7 +880,7 @@ namespace CalvoTia.PD
 			// even when the date properties are null.
 			WritePdfDict("CreationDate", GetDate(PropCreDate, true), 0, true, ObjInfo);
 			WritePdfDict("ModDate", GetDate(PropModDate, true), 0, true, ObjInfo);
-			WritePdfDict("Creator", creator, 0, true, ObjInfo);
+			WritePdfDict("Creator", creator + ver.ToString(), 0, true, ObjInfo);
 			EndPdfDict();
 			EndPdfObject();
 

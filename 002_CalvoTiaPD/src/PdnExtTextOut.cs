@@ -289,6 +289,7 @@ namespace CalvoTia.PD
 							// applied.
 							COp.Win32.SelectObject(hMetaDC,hfSave);
 							COp.Win32.DeleteObject(htnew);
+							htnew=IntPtr.Zero;
 							WidthScale=1f;
 						}
 					}
@@ -393,6 +394,11 @@ namespace CalvoTia.PD
 					// so the record is dropped.
 					if(FontDataFile<0)
 					{
+						if(pt4 != IntPtr.Zero)
+						{
+							COp.Win32.SelectObject(hMetaDC,pt4);
+							COp.Win32.DeleteObject(pt3);
+						}
 						if(!SingleByte) return true;
 						line2=new byte[nChars+1];
 						for(i=0;i<nChars;i++) 
@@ -729,9 +735,9 @@ namespace CalvoTia.PD
 					j=180+Escapement;
 					// For centered rotated text the offset is half the width, moved back along the
 					// text direction.
-					if(CenterAlign) TotalWidth/=2;
-					int XOffset3 =(int)(TotalWidth*Math.Cos(j*PI/180d));
-					int YOffset3 =(int)(TotalWidth*Math.Sin(j*PI/180d));
+					int Offset3=CenterAlign ? TotalWidth/2 : TotalWidth;
+					int XOffset3 =(int)(Offset3*Math.Cos(j*PI/180d));
+					int YOffset3 =(int)(Offset3*Math.Sin(j*PI/180d));
 					RecX+=XOffset3;
 					RecY-=YOffset3;
 					SaveRecY=RecY;
@@ -811,7 +817,7 @@ namespace CalvoTia.PD
 				{
 					if(MappingY)
 					{
-						PdfText=String.Format("1 0 0 -1 {0} {1} Tm ",RectX,-SaveRecY);
+						PdfText=String.Format("1 0 0 -1 {0} {1} cm ",RectX,-SaveRecY);
 						WritePdfText(EOP,PdfText,false);
 						RectX=0;
 						RectY-=SaveRecY;
@@ -819,7 +825,7 @@ namespace CalvoTia.PD
 				}
 				if(ExtScaleX!=0 && Escapement==0)
 				{
-					PdfText=String.Format("{0} 0 0 1 0 0 Tm ",FloatToStr((100+ExtScaleX)/100f));
+					PdfText=String.Format("{0} 0 0 1 0 0 cm ",FloatToStr((100+ExtScaleX)/100f));
 					WritePdfText(EOP,PdfText,false);
 				}
 				PushedState=BeginNonStruct();
@@ -940,12 +946,13 @@ namespace CalvoTia.PD
 							if(type==System.Drawing.Imaging.EmfPlusRecordType.EmfExtTextOutW)
 							{
 								short [] temp;
-								// copy unicode to actual text
+								// copy unicode to actual text; nChars counts glyphs by now,
+								// TagCount the record's chars
 								p2=IntPtrOffset(pData,off);
-								temp=new short[nChars];
-								Marshal.Copy(p2,temp,0,nChars);
-								char []ChArray=new char[nChars];
-								for(j=0;j<nChars;j++) ChArray[j]=(char)temp[j];
+								temp=new short[TagCount];
+								Marshal.Copy(p2,temp,0,TagCount);
+								char []ChArray=new char[TagCount];
+								for(j=0;j<TagCount;j++) ChArray[j]=(char)temp[j];
 								mcid[McidIdx].ActualText=new String(ChArray);
 							}
 							else
@@ -953,10 +960,10 @@ namespace CalvoTia.PD
 								byte[] temp;
 								off=offString-xadj;
 								p2=IntPtrOffset(pData,off);
-								temp=new byte[nChars+1];
-								Marshal.Copy(p2,temp,0,nChars);
-								char []ChArray=new char[nChars];
-								for(j=0;j<nChars;j++) ChArray[j]=(char)temp[j];
+								temp=new byte[TagCount+1];
+								Marshal.Copy(p2,temp,0,TagCount);
+								char []ChArray=new char[TagCount];
+								for(j=0;j<TagCount;j++) ChArray[j]=(char)temp[j];
 								mcid[McidIdx].ActualText=new String(ChArray);
 							}
 						}

@@ -830,10 +830,16 @@ namespace CalvoTia.PD
 
 		internal struct StrPost
 		{
+			internal uint italicAngle;
+
 			internal static StrPost FromByteArray(byte[] data, int offset, out bool valid)
 			{
+				StrPost post = new StrPost();
 				valid = offset > 0 && offset + 32 <= data.Length;
-				return new StrPost();
+				int idx = offset + 4;
+				if (valid)
+					post.italicAngle = MakeUint(data, ref idx);
+				return post;
 			}
 		}
 	}

@@ -67,9 +67,8 @@ namespace CalvoTia.PD
             int iDPI = 0;
             try
             {
-                Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop\WindowMetrics", true);
-                iDPI = (int)regKey.GetValue("AppliedDPI");
-                regKey.Close();
+                using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop\WindowMetrics", true))
+                    iDPI = (int)regKey.GetValue("AppliedDPI");
             }
             catch (System.Exception )
             {
@@ -124,7 +123,7 @@ namespace CalvoTia.PD
             // deleted while it is still selected into a DC.
             Win32.SelectObject(hMetaDC, OldBitmap);
             Win32.DeleteObject(memBitmap);
-            Win32.DeleteObject(hMetaDC);
+            Win32.DeleteDC(hMetaDC);
             // The metafile is disposed only after enumeration has ended, since the callback used
             // it.
             metafile.Dispose();

@@ -33,5 +33,24 @@ namespace CalvoTia.PD.Tests
 			Assert.Equal(0x171717u, pdn.MetaObject[17].BrushColor);
 			Assert.False(pdn.DoObject(0x0200 | 64, 32, IntPtr.Zero));
 		}
+
+		[Fact]
+		public void PenCapsTextureImageAndReusedSlotAreReadInPlace()
+		{
+			Pdn pdn = new Pdn();
+			pdn.MetaObject = new pc.StrMetaObject[64];
+			// slot 5 first holds a placeable metafile image: version, type 2, placeable, 24 bytes
+			IntPtr p = JoinTests.Record(0, 2, 2, 24, 0, 0, 0, 0, 0, 0);
+			pdn.DoObject(0x0500 | 5, 40, p);
+			Marshal.FreeHGlobal(p);
+			// then a pen with an 8-byte custom start cap, its texture brush without a transform,
+			// and the brush's 1 x 1 bitmap
+			p = JoinTests.Record(0, 0, 1 << 11, 2, 0x3f800000, 8, 0x55, 0x55, 0, 2, 0, 0, 0, 1, 1, 1, 4, 0x26200a, 0, 0x11223344);
+			pdn.DoObject(0x0200 | 5, 80, p);
+			Marshal.FreeHGlobal(p);
+			Assert.Equal(2, pdn.MetaObject[5].BrushType);
+			Assert.Equal(1, pdn.MetaObject[5].ImageType);
+			Assert.Equal(new byte[] { 0x44, 0x33, 0x22, 0x11 }, pdn.MetaObject[5].data);
+		}
 	}
 }

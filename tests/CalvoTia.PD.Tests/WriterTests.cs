@@ -185,5 +185,20 @@ namespace CalvoTia.PD.Tests
 			Assert.DoesNotContain("/TextColor", s.Substring(0, pdn.pPdf.pObjectLoc[pdn.font[1].AttribObj - 1]));
 			Assert.Contains("(LiberationSerif)\r\n /FontSize 12 /FontStyle/Normal /FontWeight 0/O/Layout/StrikeOut/N/TextColor[1 0 0] /BackgroundColor[1 1 1] /Italic", s);
 		}
+
+		[Fact]
+		public void ParagraphSpacingIsInPointsAndAnOrphanHangsUnderThePart()
+		{
+			Pdn pdn = Doc(true, "");
+			// a first paragraph one level down: no element above it to be its parent
+			pdn.ele = new[] { new pc.ClsPdfElem { level = 1, line = 1, SpaceBefore = 240, SpaceAfter = 120, FirstMcid = -1 } };
+			pdn.TotalEles = 1;
+			pdn.WriteStructTreeObject();
+			string s = pdn.PdcGetData();
+			int obj = pdn.ele[0].obj;
+			Assert.Contains("/SpaceAfter 6/SpaceBefore 12/", s);
+			Assert.Contains(obj + " 0 obj\r\n<</Type/StructElem/S/P /A " + pdn.ele[0].AttribObj + " 0 R \r\n/P " + (obj + 1) + " 0 R >>", s);
+			Assert.Contains((obj + 1) + " 0 obj\r\n<</Type/StructElem/S/Part /K[ " + obj + " 0 R ]", s);
+		}
 	}
 }
