@@ -36,67 +36,67 @@ public partial class Pdn : COp {
     bool IsGlyphIndex,
     bool IsOpenType)
   {
-    byte[]? fontData = (byte[]) null;
-    bool flag1 = false;
-    int num1 = 0;
+    byte[]? fontData = null;
+    bool valid = false;
+    int LocaSize = 0;
     FontDataSize = 0;
     // A null buffer makes GetFontData return the whole font's size. GDI_ERROR reads as -1 and
     // fails the test below.
     FontDataSize = (int) COp.Win32.GetFontData(hDC, 0U, 0U, IntPtr.Zero, 0U);
     if (FontDataSize > 0) {
-      int index1;
+      int i;
       // Only CJK charsets reuse stored data, matched by face name and charset. Every other font is
       // read anew through GenerateFontData.
-      for (index1 = 0; index1 < this.TotalFontFiles && (!this.IsCJKCharset(lFont.lfCharSet) || !(this.FontFile[index1].lFont.lfFaceName == lFont.lfFaceName) || this.FontFile[index1].lFont.lfCharSet != lFont.lfCharSet); ++index1)
+      for (i = 0; i < this.TotalFontFiles && (!this.IsCJKCharset(lFont.lfCharSet) || this.FontFile[i].lFont.lfFaceName != lFont.lfFaceName || this.FontFile[i].lFont.lfCharSet != lFont.lfCharSet); ++i)
         ;
-      if (index1 < this.TotalFontFiles) {
+      if (i < this.TotalFontFiles) {
         // Cloned so that changes to the returned array leave the stored copy intact.
-        fontData = (byte[]) this.FontFile[index1].FontData.Clone();
-        FontDataSize = this.FontFile[index1].FontDataSize;
+        fontData = (byte[]) this.FontFile[i].FontData.Clone();
+        FontDataSize = this.FontFile[i].FontDataSize;
       }
       else
         fontData = this.GenerateFontData(hDC, out FontDataSize);
       if (fontData == null)
-        return (byte[]) null;
+        return null;
       if (IsGlyphIndex)
-        flag1 = true;
+        valid = true;
       else {
-        this.GetFontTablePtr(fontData, "loca", out num1);
+        this.GetFontTablePtr(fontData, "loca", out LocaSize);
         // A font with no loca table that is not OpenType is rejected.
-        if (num1 > 0 || IsOpenType) {
-          flag1 = false;
-          int index2;
+        if (LocaSize > 0 || IsOpenType) {
+          valid = false;
+          int file;
           // FontFileExists also records ExtFontId on the file it matches.
-          if (str != null && StrSize > 0 && (index2 = this.FontFileExists(fontData, FontDataSize, lFont, false)) >= 0) {
-            ushort[] chars = this.FontFile[index2].chars;
-            int totalChars = this.FontFile[index2].TotalChars;
-            int index3;
-            for (index3 = 0; index3 < StrSize; ++index3) {
-              int index4;
+          if (str != null && StrSize > 0 && (file = this.FontFileExists(fontData, FontDataSize, lFont, false)) >= 0) {
+            ushort[] chars = this.FontFile[file].chars;
+            int totalChars = this.FontFile[file].TotalChars;
+            int j;
+            for (j = 0; j < StrSize; ++j) {
+              int k;
               // Characters repeated earlier in str have already been looked up.
-              for (index4 = 0; index4 < index3 && str[index4] != str[index3]; ++index4)
+              for (k = 0; k < j && str[k] != str[j]; ++k)
                 ;
-              if (index4 >= index3) {
-                index4 = 0;
-                while (index4 < totalChars && (int) chars[index4] != (int) str[index3])
-                  ++index4;
+              if (k >= j) {
+                k = 0;
+                while (k < totalChars && chars[k] != str[j])
+                  ++k;
                 // One character missing from the file's recorded chars ends the fast path, and
                 // full validation follows.
-                if (index4 == totalChars)
+                if (k == totalChars)
                   break;
               }
             }
-            if (index3 == StrSize)
-              flag1 = true;
+            if (j == StrSize)
+              valid = true;
           }
-          if (!flag1 && fontData != null && FontDataSize > 0)
-            flag1 = this.ValidateFontData(hDC, fontData, FontDataSize, str, StrSize, LowGlyphs, lFont);
+          if (!valid && fontData != null && FontDataSize > 0)
+            valid = this.ValidateFontData(hDC, fontData, FontDataSize, str, StrSize, LowGlyphs, lFont);
         }
       }
     }
-    if (!flag1) {
+    if (!valid) {
       FontDataSize = 0;
-      fontData = (byte[]) null;
+      fontData = null;
     }
     return fontData;
   }
@@ -122,156 +122,142 @@ public partial class Pdn : COp {
     byte[] pGlyphs,
     COp.LOGFONT lFont)
   {
-    bool flag1 = false;
-    bool[] flagArray = new bool[StrSize + 1];
+    int i, j, k, m;
+    bool[] covered = new bool[StrSize + 1];
     if (FontData != null && !this.FontPropMatch(FontData, lFont))
       return false;
     if (pGlyphs != null) {
       // When pGlyphs is given, it must hold at least 256 entries. It is cleared before the
       // subtables fill it.
       for (int index = 0; index < 256; ++index)
-        pGlyphs[index] = (byte) 0;
+        pGlyphs[index] = 0;
     }
-    bool flag2 = false;
+    bool HasSurrogate = false;
     for (int index = 0; index < StrSize; ++index) {
       // Any high surrogate (D800–DBFF) means the string needs supplementary-plane lookup.
-      if ((int) str[index] >= 55296 && (int) str[index] <= 56319)
-        flag2 = true;
-      flagArray[index] = false;
+      if (str[index] >= 55296 && str[index] <= 56319)
+        HasSurrogate = true;
+      covered[index] = false;
     }
-    int num1 = 0;
-    pc.ClsOffset clsOffset = new pc.ClsOffset(FontData, ref num1);
-    int num2 = this.FixShort(clsOffset.NumTables);
-    for (int index1 = 0; index1 < num2; ++index1) {
-      pc.ClsTableDir clsTableDir = new pc.ClsTableDir(FontData, ref num1);
-      string type = clsTableDir.type;
-      int index2;
-      int num3 = index2 = this.FixLong(clsTableDir.offset);
-      int num4 = this.FixLong(clsTableDir.length);
+    int idx = 0;
+    pc.ClsOffset Offset = new pc.ClsOffset(FontData, ref idx);
+    int NumTables = this.FixShort(Offset.NumTables);
+    for (i = 0; i < NumTables; ++i) {
+      pc.ClsTableDir TableDir = new pc.ClsTableDir(FontData, ref idx);
+      string type = TableDir.type;
+      int TableOff = this.FixLong(TableDir.offset);
+      int TableLen = this.FixLong(TableDir.length);
       // A table reaching past FontDataSize stops the directory scan.
-      if (num3 + num4 > FontDataSize)
+      if (TableOff + TableLen > FontDataSize)
         break;
       if (type == "cmap") {
-        pc.ClsCmapHdr clsCmapHdr = new pc.ClsCmapHdr(FontData, ref index2);
-        int num5 = this.FixShort(clsCmapHdr.NumSubtables);
-        int index3 = this.FixShort(clsCmapHdr.version);
-        if (index3 != 0)
+        int off = TableOff;
+        pc.ClsCmapHdr CmapHdr = new pc.ClsCmapHdr(FontData, ref off);
+        int NumSubtables = this.FixShort(CmapHdr.NumSubtables);
+        int version = this.FixShort(CmapHdr.version);
+        if (version != 0)
           break;
         // More than 100 subtables is treated as damaged data.
-        if (num5 < 0 || num5 > 100)
+        if (NumSubtables < 0 || NumSubtables > 100)
           break;
-        for (int index4 = 0; index4 < num5; ++index4) {
-          pc.ClsCmapSubTable clsCmapSubTable = new pc.ClsCmapSubTable(FontData, ref index2);
+        for (j = 0; j < NumSubtables; ++j) {
+          pc.ClsCmapSubTable SubTable = new pc.ClsCmapSubTable(FontData, ref off);
           // Subtable offsets are relative to the start of the cmap table.
-          int index5 = num3 + (int) this.FixLong(clsCmapSubTable.offset);
-          if (index5 >= FontDataSize)
+          int SubOff = TableOff + (int) this.FixLong(SubTable.offset);
+          if (SubOff >= FontDataSize)
             break;
-          ushort num6 = pc.MakeUshort(FontData, ref index5);
-          int index6 = this.FixShort(num6);
-          int num7 = this.FixShort(clsCmapSubTable.PlatformId);
-          int num8 = this.FixShort(clsCmapSubTable.PlatformSpecId);
+          int format = this.FixShort(pc.MakeUshort(FontData, ref SubOff));
+          int PlatformId = this.FixShort(SubTable.PlatformId);
+          int SpecId = this.FixShort(SubTable.PlatformSpecId);
           // With an empty string, a Windows Unicode (3,1) format 4 subtable ends the scan. The
           // final loop then returns true for the empty string.
-          if (num7 == 3 && num8 == 1 && index6 == 4 && StrSize == 0) {
-            flag1 = true;
+          if (PlatformId == 3 && SpecId == 1 && format == 4 && StrSize == 0)
             break;
-          }
           // Format 0 is a 256-entry byte map. Its glyph ids are copied out, and every character
           // below 256 counts as covered.
-          if (index6 == 0) {
-            int index7 = num3 + (int) this.FixLong(clsCmapSubTable.offset);
-            pc.ClsCmapFmt clsCmapFmt = new pc.ClsCmapFmt(FontData, ref index7);
+          if (format == 0) {
+            int FmtOff = TableOff + (int) this.FixLong(SubTable.offset);
+            pc.ClsCmapFmt Fmt = new pc.ClsCmapFmt(FontData, ref FmtOff);
             if (pGlyphs != null) {
-              for (int index8 = 0; index8 < 256; ++index8)
-                pGlyphs[index8] = clsCmapFmt.glyphs[index8];
+              for (k = 0; k < 256; ++k)
+                pGlyphs[k] = Fmt.glyphs[k];
             }
-            for (int index9 = 0; index9 < StrSize; ++index9) {
-              if ((int) str[index9] < 256)
-                flagArray[index9] = true;
+            for (k = 0; k < StrSize; ++k) {
+              if (str[k] < 256)
+                covered[k] = true;
             }
           }
-          else if (index6 == 4 && !flag2) {
+          else if (format == 4 && !HasSurrogate) {
             // Format 4 covers only the Basic Multilingual Plane, so it is skipped when the string
             // holds a high surrogate. Such strings rely on format 12 or the GDI check below.
-            int index10 = num3 + (int) this.FixLong(clsCmapSubTable.offset);
-            pc.ClsCmapFmt4 clsCmapFmt4 = new pc.ClsCmapFmt4(FontData, ref index10);
+            int FmtOff = TableOff + (int) this.FixLong(SubTable.offset);
+            pc.ClsCmapFmt4 Fmt4 = new pc.ClsCmapFmt4(FontData, ref FmtOff);
             // The format 4 header stores the segment count doubled, so it is halved here.
-            int num9 = this.FixShort(clsCmapFmt4.SegCount) / 2;
-            int index11 = index10;
-            ushort[] numArray1 = new ushort[num9 + 1];
-            for (int index12 = 0; index12 < num9; ++index12) {
-              ushort num10 = pc.MakeUshort(FontData, ref index11);
-              numArray1[index12] = this.FixShort(num10);
-            }
+            int SegCount = this.FixShort(Fmt4.SegCount) / 2;
+            ushort[] EndCode = new ushort[SegCount + 1];
+            for (k = 0; k < SegCount; ++k)
+              EndCode[k] = this.FixShort(pc.MakeUshort(FontData, ref FmtOff));
             // Skips the reserved pad word between the end-code and start-code arrays.
-            pc.MakeUshort(FontData, ref index11);
-            ushort[] numArray2 = new ushort[num9 + 1];
-            for (int index13 = 0; index13 < num9; ++index13) {
-              ushort num11 = pc.MakeUshort(FontData, ref index11);
-              numArray2[index13] = this.FixShort(num11);
-            }
-            int index14 = 0;
-            while (index14 < StrSize) {
+            pc.MakeUshort(FontData, ref FmtOff);
+            ushort[] StartCode = new ushort[SegCount + 1];
+            for (k = 0; k < SegCount; ++k)
+              StartCode[k] = this.FixShort(pc.MakeUshort(FontData, ref FmtOff));
+            k = 0;
+            while (k < StrSize) {
               // Control characters below 32 are never checked.
-              if ((int) str[index14] >= 32) {
-                int index15;
-                for (index15 = 0; index15 < index14 && (int) str[index15] != (int) str[index14]; ++index15)
+              if (str[k] >= 32) {
+                for (m = 0; m < k && str[m] != str[k]; ++m)
                   ;
-                if (index15 < index14) {
-                  flagArray[index14] = true;
+                if (m < k) {
+                  covered[k] = true;
                 }
                 else {
-                  int index16;
-                  // numArray2 holds segment start codes and numArray1 end codes. A character
-                  // counts as covered when it lies inside any segment; the glyph it maps to is not
-                  // looked up.
-                  for (index16 = 0; index16 < num9 && ((int) numArray2[index16] > (int) str[index14] || (int) numArray1[index16] < (int) str[index14]); ++index16)
+                  int seg;
+                  // A character counts as covered when it lies inside any segment; the glyph it
+                  // maps to is not looked up.
+                  for (seg = 0; seg < SegCount && (StartCode[seg] > str[k] || EndCode[seg] < str[k]); ++seg)
                     ;
-                  if (index16 != num9) {
-                    flagArray[index14] = true;
+                  if (seg != SegCount) {
+                    covered[k] = true;
                   }
                   else
                     break;
                 }
               }
-              ++index14;
+              ++k;
             }
           }
-          else if (index6 == 12) {
-            int index17 = num3 + (int) this.FixLong(clsCmapSubTable.offset);
-            pc.ClsCmapFmt12 clsCmapFmt12 = new pc.ClsCmapFmt12(FontData, ref index17);
-            int num12 = (int) this.FixLong(clsCmapFmt12.nGroups);
-            int index18 = index17;
-            for (int index19 = 0; index19 < num12; ++index19) {
-              uint src1 = pc.MakeUint(FontData, ref index18);
-              uint src2 = pc.MakeUint(FontData, ref index18);
-              uint src3 = pc.MakeUint(FontData, ref index18);
-              uint num13 = this.FixLong(src1);
-              uint num14 = this.FixLong(src2);
-              uint num15 = this.FixLong(src3);
+          else if (format == 12) {
+            int FmtOff = TableOff + (int) this.FixLong(SubTable.offset);
+            pc.ClsCmapFmt12 Fmt12 = new pc.ClsCmapFmt12(FontData, ref FmtOff);
+            int nGroups = (int) this.FixLong(Fmt12.nGroups);
+            for (k = 0; k < nGroups; ++k) {
+              uint StartChar = this.FixLong(pc.MakeUint(FontData, ref FmtOff));
+              uint EndChar = this.FixLong(pc.MakeUint(FontData, ref FmtOff));
+              // Passes over the group's start glyph id, which is not needed.
+              pc.MakeUint(FontData, ref FmtOff);
               // Equals 0x10000 - (0xD800 << 10) - 0xDC00, so (high << 10) + low + this offset
               // yields the code point.
-              int num16 = -56613888;
-              for (int index20 = 0; index20 < StrSize; ++index20) {
-                long num17 = 0;
-                bool flag3 = false;
-                if ((int) str[index20] >= 32) {
-                  flag3 = false;
-                  if ((int) str[index20] >= 55296 && index20 + 1 < StrSize && (int) str[index20] <= 56319) {
+              int SurrogateOffset = -56613888;
+              for (m = 0; m < StrSize; ++m) {
+                long code = 0;
+                bool pair = false;
+                if (str[m] >= 32) {
+                  if (str[m] >= 55296 && m + 1 < StrSize && str[m] <= 56319) {
                     // Joins a surrogate pair into a code point. Example: D83D DE00 gives 56685568
                     // + 56832 - 56613888 = 128512, which is U+1F600.
-                    num17 = (long) (((int) str[index20] << 10) + (int) str[index20 + 1]) + (long) num16;
-                    flag3 = true;
+                    code = (str[m] << 10) + str[m + 1] + SurrogateOffset;
+                    pair = true;
                   }
                   else
-                    num17 = (long) str[index20];
-                  if (num17 >= (long) num13 && num17 <= (long) num14) {
-                    flagArray[index20] = true;
-                    if (flag3) {
+                    code = str[m];
+                  if (code >= StartChar && code <= EndChar) {
+                    covered[m] = true;
+                    if (pair) {
                       // The low surrogate is marked covered along with its high half and is
                       // skipped.
-                      flagArray[index20 + 1] = true;
-                      ++index20;
+                      covered[m + 1] = true;
+                      ++m;
                     }
                   }
                 }
@@ -283,26 +269,25 @@ public partial class Pdn : COp {
         break;
       }
     }
-    int index21;
     // Characters that no subtable covered are checked through GDI. The first failure ends the loop
     // and makes the result false. Without a device context, any uncovered character fails.
-    for (index21 = 0; index21 < StrSize; ++index21) {
-      if ((int) str[index21] >= 32 && !flagArray[index21]) {
-        if (!(hDC != IntPtr.Zero))
+    for (i = 0; i < StrSize; ++i) {
+      if (str[i] >= 32 && !covered[i]) {
+        if (hDC == IntPtr.Zero)
           break;
-        ushort glyphIndex = this.GetGlyphIndex(hDC, str[index21]);
+        ushort glyphIndex = this.GetGlyphIndex(hDC, str[i]);
         if (glyphIndex == ushort.MaxValue)
           break;
-        if ((int) str[index21] < 256) {
+        if (str[i] < 256) {
           // The glyph id must fit in the byte table pGlyphs.
-          if ((int) glyphIndex >= 256)
+          if (glyphIndex >= 256)
             break;
           if (pGlyphs != null)
-            pGlyphs[str[index21]] = (byte) glyphIndex;
+            pGlyphs[str[i]] = (byte) glyphIndex;
         }
       }
     }
-    return flag1 = index21 == StrSize;
+    return i == StrSize;
   }
 
   /// <summary>
@@ -311,30 +296,27 @@ public partial class Pdn : COp {
   internal bool FontPropMatch(byte[] FontData, COp.LOGFONT lFont) => true;
 
   internal bool GetFontProps(byte[] FontData, out bool IsBold, out bool IsItalic) {
-    int offset = 0;
+    int size = 0;
     IsBold = IsItalic = false;
     if (FontData == null)
       return false;
-    int fontTablePtr = this.GetFontTablePtr(FontData, "OS/2", out offset);
-    bool validData1;
-    pc.StrOS2 strOs2 = pc.StrOS2.FromByteArray(FontData, fontTablePtr, out validData1);
-    if (!validData1)
+    int off = this.GetFontTablePtr(FontData, "OS/2", out size);
+    bool valid;
+    pc.StrOS2 os2 = pc.StrOS2.FromByteArray(FontData, off, out valid);
+    if (!valid)
       return false;
-    ushort num1 = this.FixShort(strOs2.fsSelection);
-    ushort num2 = this.FixShort(strOs2.usWeightClass);
+    ushort fsSelection = this.FixShort(os2.fsSelection);
+    ushort weight = this.FixShort(os2.usWeightClass);
     // fsSelection bit 0 marks italic and bit 5 marks bold. A weight class above FW_REGULAR also
     // counts as bold.
-    IsItalic = ((int) num1 & 1) != 0;
-    bool isBold = ((int) num1 & 32) != 0;
-    int num3 = Pdn.FW_REGULAR < (int) num2 ? 1 : 0;
-    IsBold = (((isBold ? 1 : 0) | num3) != 0 ? 1 : 0) != 0;
+    IsItalic = (fsSelection & 1) != 0;
+    IsBold = (fsSelection & 32) != 0 || Pdn.FW_REGULAR < weight;
     if (!IsItalic) {
-      int fontTablePtr1 = this.GetFontTablePtr(FontData, "post", out offset);
-      bool validData2;
-      pc.StrPost strPost = pc.StrPost.FromByteArray(FontData, fontTablePtr1, out validData2);
-      if (!validData2)
+      off = this.GetFontTablePtr(FontData, "post", out size);
+      pc.StrPost post = pc.StrPost.FromByteArray(FontData, off, out valid);
+      if (!valid)
         return false;
-      IsItalic = strPost.italicAngle != 0U;
+      IsItalic = post.italicAngle != 0U;
     }
     return true;
   }
@@ -369,106 +351,92 @@ public partial class Pdn : COp {
   /// padded to 4 bytes. Returns null when a required table is missing.
   /// </summary>
   internal unsafe byte[] GenerateFontData(IntPtr hDC, out int pFontDataSize) {
-    byte[] fontData = (byte[]) null;
-    string[] strArray = new string[20];
-    int num1 = 0;
-    int offset1 = 0;
-    int offset2 = 0;
-    pc.ClsOffset clsOffset = new pc.ClsOffset((byte[]) null, ref offset1);
-    pc.ClsTableDir clsTableDir = new pc.ClsTableDir((byte[]) null, ref offset2);
+    byte[] fontData = null;
+    string[] tables = new string[20];
+    int n = 0;
+    int off = 0;
+    pc.ClsOffset Offset = new pc.ClsOffset(null, ref off);
+    pc.ClsTableDir TableDir = new pc.ClsTableDir(null, ref off);
     pFontDataSize = 0;
     // Fonts without a glyf table are copied whole. The array is one byte longer than the size
     // reported.
     if (this.IsOTF(hDC))
     {
-      int num2 = (int) COp.Win32.GetFontData(hDC, 0U, 0U, IntPtr.Zero, 0U);
-      if (num2 == -1)
-        return (byte[]) null;
-      fontData = new byte[num2 + 1];
-      COp.Win32.GetFontData(hDC, 0U, 0U, fontData, (uint) num2);
-      pFontDataSize = num2;
+      int size = (int) COp.Win32.GetFontData(hDC, 0U, 0U, IntPtr.Zero, 0U);
+      if (size == -1)
+        return null;
+      fontData = new byte[size + 1];
+      COp.Win32.GetFontData(hDC, 0U, 0U, fontData, (uint) size);
+      pFontDataSize = size;
       return fontData;
     }
-    strArray[0] = "head";
-    int num3 = num1 + 1;
-    strArray[num3] = "hhea";
-    int num4 = num3 + 1;
-    strArray[num4] = "loca";
-    int num5 = num4 + 1;
-    strArray[num5] = "maxp";
-    int num6 = num5 + 1;
-    strArray[num6] = "cvt ";
+    tables[n++] = "head";
+    tables[n++] = "hhea";
+    tables[n++] = "loca";
+    tables[n++] = "maxp";
+    tables[n] = "cvt ";
     // cvt, prep, OS/2, post and fpgm are optional. The index advances only when the table exists;
     // otherwise the next name overwrites the slot.
-    int fontDataSize1 = (int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num6]), 0U, IntPtr.Zero, 0U);
-    if (fontDataSize1 != -1)
-      ++num6;
-    strArray[num6] = "prep";
-    int fontDataSize2 = (int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num6]), 0U, IntPtr.Zero, 0U);
-    if (fontDataSize2 != -1)
-      ++num6;
-    strArray[num6] = "glyf";
-    int num7 = num6 + 1;
-    strArray[num7] = "hmtx";
-    int num8 = num7 + 1;
-    strArray[num8] = "OS/2";
-    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num8]), 0U, IntPtr.Zero, 0U) != -1)
-      ++num8;
-    int num9 = num8;
-    strArray[num9] = "post";
-    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num9]), 0U, IntPtr.Zero, 0U) != -1)
-      ++num9;
-    int num10 = num9;
-    strArray[num10] = "fpgm";
-    int fontDataSize3 = (int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[num10]), 0U, IntPtr.Zero, 0U);
-    if (fontDataSize3 != -1)
-      ++num10;
-    strArray[num10] = "cmap";
-    int num11 = num10 + 1;
+    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(tables[n]), 0U, IntPtr.Zero, 0U) != -1)
+      ++n;
+    tables[n] = "prep";
+    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(tables[n]), 0U, IntPtr.Zero, 0U) != -1)
+      ++n;
+    tables[n++] = "glyf";
+    tables[n++] = "hmtx";
+    tables[n] = "OS/2";
+    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(tables[n]), 0U, IntPtr.Zero, 0U) != -1)
+      ++n;
+    tables[n] = "post";
+    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(tables[n]), 0U, IntPtr.Zero, 0U) != -1)
+      ++n;
+    tables[n] = "fpgm";
+    if ((int) COp.Win32.GetFontData(hDC, this.MakeTableName(tables[n]), 0U, IntPtr.Zero, 0U) != -1)
+      ++n;
+    tables[n++] = "cmap";
     // The header and directory come first, so length is always the offset of the next table.
-    int length = pc.ClsOffset.SizeOf() + num11 * pc.ClsTableDir.SizeOf();
+    int length = pc.ClsOffset.SizeOf() + n * pc.ClsTableDir.SizeOf();
     fontData = new byte[length];
-    clsOffset.ScalerType = (uint) this.FixLong(65536);
-    clsOffset.NumTables = this.FixShort((ushort) num11);
-    // Computes num13 = floor(log2(numTables)). Example: 12 tables give entrySelector 3,
+    Offset.ScalerType = (uint) this.FixLong(65536);
+    Offset.NumTables = this.FixShort((ushort) n);
+    // Computes EntrySelector = floor(log2(numTables)). Example: 12 tables give entrySelector 3,
     // searchRange 128 and rangeShift 64.
-    int num12 = num11;
-    int num13 = 0;
-    while (num12 >= 2)
+    int k = n;
+    int EntrySelector = 0;
+    while (k >= 2)
     {
-      num12 >>= 1;
-      ++num13;
+      k >>= 1;
+      ++EntrySelector;
     }
-    int num14 = (1 << num13) * 16;
-    clsOffset.SearchRange = this.FixShort((ushort) num14);
-    clsOffset.EntrySelector = this.FixShort((ushort) num13);
-    clsOffset.RangeShift = this.FixShort((ushort) (num11 * 16 - num14));
-    int offset3 = 0;
-    clsOffset.Save(fontData, ref offset3);
-    for (int index = 0; index < num11; ++index)
+    int SearchRange = (1 << EntrySelector) * 16;
+    Offset.SearchRange = this.FixShort((ushort) SearchRange);
+    Offset.EntrySelector = this.FixShort((ushort) EntrySelector);
+    Offset.RangeShift = this.FixShort((ushort) (n * 16 - SearchRange));
+    int idx = 0;
+    Offset.Save(fontData, ref idx);
+    for (int i = 0; i < n; ++i)
     {
-      int fontDataSize4 = (int) COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[index]), 0U, IntPtr.Zero, 0U);
+      int size = (int) COp.Win32.GetFontData(hDC, this.MakeTableName(tables[i]), 0U, IntPtr.Zero, 0U);
       // A missing OS/2 or post table is skipped; any other missing table aborts.
-      if (fontDataSize4 == -1 && strcmpi(strArray[index], "OS/2") == 0 || fontDataSize4 == -1 && strcmpi(strArray[index], "post") == 0)
+      if (size == -1 && strcmpi(tables[i], "OS/2") == 0 || size == -1 && strcmpi(tables[i], "post") == 0)
         continue;
-      if (fontDataSize4 == -1)
-        return (byte[]) null;
+      if (size == -1)
+        return null;
       // Rounds up to a multiple of 4, for example 13 to 16. The pad is zeroed and included in the
       // checksum.
-      int num15 = 4 * ((fontDataSize4 + 3) / 4);
-      fontData = this.ReAlloc(fontData, length + num15);
-      byte[] destinationArray = new byte[num15];
-      COp.Win32.GetFontData(hDC, this.MakeTableName(strArray[index]), 0U, destinationArray, (uint) fontDataSize4);
-      this.CopyArray(destinationArray, 0, fontData, length, fontDataSize4);
-      int sourceIndex;
-      for (sourceIndex = fontDataSize4; sourceIndex < num15; ++sourceIndex)
-        fontData[length + sourceIndex] = (byte) 0;
-      clsTableDir.type = strArray[index];
-      clsTableDir.offset = this.FixLong(length);
-      clsTableDir.length = this.FixLong(fontDataSize4);
-      clsTableDir.CheckSum = this.FixLong(this.TableCheckSum(fontData, length, num15));
-      clsTableDir.Save(fontData, ref offset3);
-      length += num15;
+      int padded = 4 * ((size + 3) / 4);
+      fontData = this.ReAlloc(fontData, length + padded);
+      byte[] table = new byte[padded];
+      COp.Win32.GetFontData(hDC, this.MakeTableName(tables[i]), 0U, table, (uint) size);
+      this.CopyArray(table, 0, fontData, length, size);
+      for (k = size; k < padded; ++k)
+        fontData[length + k] = 0;
+      TableDir.type = tables[i];
+      TableDir.offset = this.FixLong(length);
+      TableDir.length = this.FixLong(size);
+      TableDir.CheckSum = this.FixLong(this.TableCheckSum(fontData, length, padded));
+      TableDir.Save(fontData, ref idx);
+      length += padded;
     }
     pFontDataSize = length;
     return fontData;
@@ -483,12 +451,12 @@ public partial class Pdn : COp {
   /// Packs the tag with its first character in the low byte, the order GetFontData expects. The
   /// name must be four characters long, hence "cvt " with its space.
   /// </summary>
-  internal uint MakeTableName(string x) => (uint) ((int) x[3] << 24 | (int) x[2] << 16 | (int) x[1] << 8) | (uint) x[0];
+  internal uint MakeTableName(string x) => (uint) (x[3] << 24 | x[2] << 16 | x[1] << 8 | x[0]);
 
   internal int AddToFontTable(string typeface, COp.LOGFONT lFont, bool IsUnicode, int FontFileIdx) {
-    int num = this.FontExists(typeface, lFont, IsUnicode, FontFileIdx);
-    if (num >= 0)
-      return num;
+    int idx = this.FontExists(typeface, lFont, IsUnicode, FontFileIdx);
+    if (idx >= 0)
+      return idx;
     if (this.TotalFonts >= this.MaxFonts) {
       // Grows the array by a quarter, and at least to TotalFonts + 10. Example: MaxFonts 40 gives
       // 50, and MaxFonts 0 gives 10.
@@ -518,7 +486,7 @@ public partial class Pdn : COp {
   /// </summary>
   internal int FontExists(string typeface, COp.LOGFONT lFont, bool IsUnicode, int FontFileIdx) {
     for (int index = 0; index < this.TotalFonts; ++index) {
-      if (string.Compare(this.font[index].typeface, typeface, true) == 0 && this.font[index].IsUnicode == IsUnicode && this.font[index].FontFileIdx == FontFileIdx && (int) this.font[index].lFont.lfEscapement == (int) lFont.lfEscapement && (int) this.font[index].lFont.lfOrientation == (int) lFont.lfOrientation && (int) this.font[index].lFont.lfWeight == (int) lFont.lfWeight && (int) this.font[index].lFont.lfItalic == (int) lFont.lfItalic && (int) this.font[index].lFont.lfUnderline == (int) lFont.lfUnderline && (int) this.font[index].lFont.lfStrikeOut == (int) lFont.lfStrikeOut && (int) this.font[index].lFont.lfCharSet == (int) lFont.lfCharSet && (int) this.font[index].lFont.lfOutPrecision == (int) lFont.lfOutPrecision && (int) this.font[index].lFont.lfClipPrecision == (int) lFont.lfClipPrecision && (int) this.font[index].lFont.lfQuality == (int) lFont.lfQuality && (int) this.font[index].lFont.lfPitchAndFamily == (int) lFont.lfPitchAndFamily)
+      if (string.Compare(this.font[index].typeface, typeface, true) == 0 && this.font[index].IsUnicode == IsUnicode && this.font[index].FontFileIdx == FontFileIdx && this.font[index].lFont.lfEscapement == lFont.lfEscapement && this.font[index].lFont.lfOrientation == lFont.lfOrientation && this.font[index].lFont.lfWeight == lFont.lfWeight && this.font[index].lFont.lfItalic == lFont.lfItalic && this.font[index].lFont.lfUnderline == lFont.lfUnderline && this.font[index].lFont.lfStrikeOut == lFont.lfStrikeOut && this.font[index].lFont.lfCharSet == lFont.lfCharSet && this.font[index].lFont.lfOutPrecision == lFont.lfOutPrecision && this.font[index].lFont.lfClipPrecision == lFont.lfClipPrecision && this.font[index].lFont.lfQuality == lFont.lfQuality && this.font[index].lFont.lfPitchAndFamily == lFont.lfPitchAndFamily)
         return index;
     }
     return -1;
@@ -526,35 +494,26 @@ public partial class Pdn : COp {
 
   internal unsafe bool CompressFontFile(int idx) {
     byte[] fontData = this.FontFile[idx].FontData;
-    int num1 = 0;
+    int size = 0;
     // numGlyphs sits at byte 4 of maxp, and indexToLocFormat at byte 50 of head.
-    int fontTablePtr1 = this.GetFontTablePtr(fontData, "maxp", out num1);
-    int index1 = fontTablePtr1 + 4;
-    int num2 = (int) this.FixShort(pc.MakeUshort(fontData, ref index1));
-    int fontTablePtr2 = this.GetFontTablePtr(fontData, "head", out num1);
-    int index2 = fontTablePtr2 + 50;
-    uint num3 = (uint) this.FixShort(pc.MakeUshort(fontData, ref index2));
+    int off = this.GetFontTablePtr(fontData, "maxp", out size) + 4;
+    int NumGlyphs = this.FixShort(pc.MakeUshort(fontData, ref off));
+    off = this.GetFontTablePtr(fontData, "head", out size) + 50;
     // A nonzero indexToLocFormat means 32-bit loca offsets. 16-bit offsets are stored halved, so
     // they are doubled below.
-    bool flag = num3 != 0U;
+    bool LongOffsets = this.FixShort(pc.MakeUshort(fontData, ref off)) != 0;
     // loca holds numGlyphs + 1 offsets, so each glyph's length is the next offset minus its own.
-    int[] numArray = new int[num2 + 1];
-    int fontTablePtr3 = this.GetFontTablePtr(this.FontFile[idx].FontData, "loca", out num1);
-    for (int index3 = 0; index3 < num2 + 1; ++index3)
+    int[] GlyphOff = new int[NumGlyphs + 1];
+    off = this.GetFontTablePtr(this.FontFile[idx].FontData, "loca", out size);
+    for (int i = 0; i < NumGlyphs + 1; ++i)
     {
-      if (flag)
-      {
-        uint num4 = pc.MakeUint(this.FontFile[idx].FontData, ref fontTablePtr3);
-        numArray[index3] = this.FixLong((int) num4);
-      }
+      if (LongOffsets)
+        GlyphOff[i] = this.FixLong((int) pc.MakeUint(this.FontFile[idx].FontData, ref off));
       else
-      {
-        ushort num5 = pc.MakeUshort(this.FontFile[idx].FontData, ref fontTablePtr3);
-        numArray[index3] = 2 * (int) this.FixShort(num5);
-      }
+        GlyphOff[i] = 2 * this.FixShort(pc.MakeUshort(this.FontFile[idx].FontData, ref off));
     }
-    this.AddToGlyphTable((IntPtr) 0, idx, 0, 0, (ushort) 0, (byte) 0);
-    this.UpdateInUseGlyphTable(idx, numArray, num2);
+    this.AddToGlyphTable(IntPtr.Zero, idx, 0, 0, 0, 0);
+    this.UpdateInUseGlyphTable(idx, GlyphOff, NumGlyphs);
     int totalGlyphs = this.FontFile[idx].TotalGlyphs;
     ushort[] glyph = this.FontFile[idx].glyph;
     ushort[] mapChar1 = this.FontFile[idx].MapChar1;
@@ -562,31 +521,31 @@ public partial class Pdn : COp {
     ushort[] mapChar3 = this.FontFile[idx].MapChar3;
     // Sorts glyph ids in ascending order, swapping MapChar1–3 in step so each character mapping
     // stays with its glyph.
-    for (int index4 = 0; index4 < totalGlyphs; ++index4)
+    for (int i = 0; i < totalGlyphs; ++i)
     {
-      for (int index5 = index4 + 1; index5 < totalGlyphs; ++index5)
+      for (int j = i + 1; j < totalGlyphs; ++j)
       {
-        if ((int) glyph[index5] < (int) glyph[index4])
+        if (glyph[j] < glyph[i])
         {
-          ushort num6 = glyph[index4];
-          glyph[index4] = glyph[index5];
-          glyph[index5] = num6;
-          ushort num7 = mapChar1[index4];
-          mapChar1[index4] = mapChar1[index5];
-          mapChar1[index5] = num7;
-          ushort num8 = mapChar2[index4];
-          mapChar2[index4] = mapChar2[index5];
-          mapChar2[index5] = num8;
-          ushort num9 = mapChar3[index4];
-          mapChar3[index4] = mapChar3[index5];
-          mapChar3[index5] = num9;
+          ushort tmp = glyph[i];
+          glyph[i] = glyph[j];
+          glyph[j] = tmp;
+          tmp = mapChar1[i];
+          mapChar1[i] = mapChar1[j];
+          mapChar1[j] = tmp;
+          tmp = mapChar2[i];
+          mapChar2[i] = mapChar2[j];
+          mapChar2[j] = tmp;
+          tmp = mapChar3[i];
+          mapChar3[i] = mapChar3[j];
+          mapChar3[j] = tmp;
         }
       }
     }
     int FontDataSize;
-    byte[] numArray1 = this.GenerateCompressedFontData(idx, numArray, num2, out FontDataSize);
+    byte[] data = this.GenerateCompressedFontData(idx, GlyphOff, NumGlyphs, out FontDataSize);
     // The compressed data replaces the file's full font data.
-    this.FontFile[idx].FontData = numArray1;
+    this.FontFile[idx].FontData = data;
     this.FontFile[idx].FontDataSize = FontDataSize;
     return true;
   }
