@@ -149,7 +149,7 @@ namespace Demo
 		{
             // Clear any earlier "Done!" before starting a new run.
             Status.Text = "";
-            String InputFile = OutputFile.Text;
+            String PdfFile = OutputFile.Text;
             Metafile pageplate = null;
 
             pageplate = CreatePageMetafile();
@@ -168,7 +168,7 @@ namespace Demo
 
             myPdn.EmbedFonts = false;
 
-            myPdn.PdcStartDoc(InputFile);
+            myPdn.PdcStartDoc(PdfFile);
             // 12240 / 1440 = 8.5 and 15840 / 1440 = 11, a letter page in the same 1/1440-inch
             // units that PrintSignature divides by.
             myPdn.PdcStartPage(12240, 15840);
@@ -189,7 +189,7 @@ namespace Demo
             Status.Text = "Done!";
 
             // Display resulting pdf.
-            System.Diagnostics.Process.Start(InputFile);
+            System.Diagnostics.Process.Start(PdfFile);
         }
 
 		private void Cancel_Click(object sender, System.EventArgs e)
