@@ -15,7 +15,7 @@ byte[] d;
 string s;
 bool ret;
 pc.ClsPdfOut p = pPdf;
-int ParentsTreeRootObj = -1;
+int ObjAF = -1;
 int ObjColorProfile = -1, ObjStruct = -1, ObjAcroForm = -1;
 int oId;
 OutBytes = null;
@@ -48,7 +48,7 @@ if (TotalEmbedFiles > 0)
     WriteEmbedFileData(i);
 
   // This array of file-spec references becomes the catalog's /AF entry.
-  ParentsTreeRootObj = BeginPdfObject();
+  ObjAF = BeginPdfObject();
   WritePdfText(p, "[", false);
 
   for (i = 0; i < TotalEmbedFiles; i++)
@@ -152,7 +152,7 @@ p.indents += 2;
 WritePdfText(p, "/Type/Pages", true);
 // Page size is kept in twips, and dividing by 20 gives points. For example, 12240 twips gives 612.
 s = String.Format("/MediaBox [0 0 {0} {1}]",
-   FloatToStr(PageWidth/20.0f),FloatToStr(PageHeight/20.0f));
+   FloatToStr((float)PageWidth/cc.TWIP),FloatToStr((float)PageHeight/cc.TWIP));
 WritePdfText(p, s, true);
 
 WritePdfText(p, "/Kids [ ", false);
@@ -317,10 +317,10 @@ WritePdfText(p, "<<", true);
 p.indents += 2;
 WritePdfText(p, "/Type/Catalog", true);
 
-if (ParentsTreeRootObj >= 0)
+if (ObjAF >= 0)
   {
-  bool recorder_names = true;
-  s = String.Format("/AF {0} 0 R", ParentsTreeRootObj);
+  bool WriteNameTree = true;
+  s = String.Format("/AF {0} 0 R", ObjAF);
   WritePdfText(p, s, true);
   
   // This sorts embedded files by name in ascending order, because name tree keys must be sorted.
@@ -342,8 +342,8 @@ if (ParentsTreeRootObj >= 0)
 
   // PDF/A-1b without PdfA omits the EmbeddedFiles name tree.
   if (PdfA1b && !PdfA) // check if A 1b export (no Collections allowed)
-    recorder_names = false;
-  if (recorder_names)
+    WriteNameTree = false;
+  if (WriteNameTree)
     {
     WritePdfText(p, "/Names <</EmbeddedFiles <</Names [", false);
     for (i = 0; i < TotalEmbedFiles; i++)
@@ -615,14 +615,14 @@ for (i = 0; i < TotalPdfFields; i++)
 
   // /Contents is placed to end exactly at "from", inside the 60-byte window, so the signature
   // value follows the key directly.
-  InsertPdfString(p, (int)(from - s.Length), s);
+  InsertPdfString(p, from - s.Length, s);
 
-  int sigpos = (int)from;
+  int sigpos = from;
 
   // The hash covers [0, from) and [to, endpos), so the bytes written below must stay within [from,
   // to).
-  if ((d = enc.HashAndSign(p.buf, 0, (int)from,
-                 p.buf, (int)to, (int)ByteRangeLen2,
+  if ((d = enc.HashAndSign(p.buf, 0, from,
+                 p.buf, to, ByteRangeLen2,
                          out sigLen, PdfField[i].CertName)) == null)
      continue;
 
@@ -704,7 +704,7 @@ WinExtY = VpExtY = ScrResY;
 
 PageTx = 0;
 // The translation moves the origin to the top of the page.
-PageTy = PageHeight / 20.0f;
+PageTy = (float)PageHeight / cc.TWIP;
 // This converts screen units to points. For example, ScrResX 96 gives 0.75.
 PageSx = 72f / ScrResX;
 PageSy = 72f / ScrResY;
@@ -719,8 +719,8 @@ if (PropClearBknd)
   startstruct = BeginNonStruct();
 
   WriteColor(WHITE, false);
-  s = String.Format("{0} {1} {2} {3} re f ", 0, 0, TwipsToScrX((int)PageWidth),
-                                       -TwipsToScrY((int)PageHeight));
+  s = String.Format("{0} {1} {2} {3} re f ", 0, 0, TwipsToScrX(PageWidth),
+                                       -TwipsToScrY(PageHeight));
   WritePdfText(p, s, true);
 
   if (startstruct)

@@ -837,7 +837,7 @@ namespace CalvoTia.PD
 					return true;
 				m = MetaObject[brush];
 				if (m.BrushType == 1 && (m.ForeColor >> 24) != 0)
-					WriteHatch(m.HashStyle, ArgbToColorRef(m.ForeColor), ArgbToColorRef(m.BackColor), (m.BackColor >> 24) != 0);
+					WriteHatch(m.HatchStyle, ArgbToColorRef(m.ForeColor), ArgbToColorRef(m.BackColor), (m.BackColor >> 24) != 0);
 				else if (m.BrushType == 0 && (m.BrushColor >> 24) != 0)
 					WriteColor(ArgbToColorRef(m.BrushColor), false);
 				else

@@ -94,7 +94,7 @@ namespace CalvoTia.PD
 		/// <summary>
 		/// Deflates len bytes, one a char, for FlateDecode; OutLen 0 when it fails.
 		/// </summary>
-		internal char[] SsDeflate(char[] data, int len, out int OutLen, bool raw)
+		internal char[] Deflate(char[] data, int len, out int OutLen, bool raw)
 		{
 			int i;
 			byte[] b = new byte[len], d;
@@ -109,7 +109,7 @@ namespace CalvoTia.PD
 			return res;
 		}
 
-		internal byte[] SsDeflate(byte[] data, int len, out int OutLen, bool raw)
+		internal byte[] Deflate(byte[] data, int len, out int OutLen, bool raw)
 		{
 			return dfl.Deflate(data, len, out OutLen, raw);
 		}

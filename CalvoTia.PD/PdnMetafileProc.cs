@@ -39,31 +39,27 @@ namespace CalvoTia.PD
             {
                 if (type == EmfPlusRecordType.EmfSetWindowOrgEx)
                 {
-                    StrOrgEx sp = new StrOrgEx();
-                    sp = (StrOrgEx)Marshal.PtrToStructure(pData, typeof(StrOrgEx));
-                    WinOrgX = (int)sp.x;
-                    WinOrgY = (int)sp.y;
+                    StrOrgEx sp = (StrOrgEx)Marshal.PtrToStructure(pData, typeof(StrOrgEx));
+                    WinOrgX = sp.x;
+                    WinOrgY = sp.y;
                 }
                 else if (type == EmfPlusRecordType.EmfSetViewportOrgEx)
                 {
-                    StrOrgEx sp = new StrOrgEx();
-                    sp = (StrOrgEx)Marshal.PtrToStructure(pData, typeof(StrOrgEx));
-                    VpOrgX = (int)sp.x;
-                    VpOrgY = (int)sp.y;
+                    StrOrgEx sp = (StrOrgEx)Marshal.PtrToStructure(pData, typeof(StrOrgEx));
+                    VpOrgX = sp.x;
+                    VpOrgY = sp.y;
                 }
                 else if (type == EmfPlusRecordType.EmfSetWindowExtEx)
                 {
-                    StrExtEx ep = new StrExtEx();
-                    ep = (StrExtEx)Marshal.PtrToStructure(pData, typeof(StrExtEx));
-                    WinExtX = (int)ep.cx;
-                    WinExtY = (int)ep.cy;
+                    StrExtEx ep = (StrExtEx)Marshal.PtrToStructure(pData, typeof(StrExtEx));
+                    WinExtX = ep.cx;
+                    WinExtY = ep.cy;
                 }
                 else if (type == EmfPlusRecordType.EmfSetViewportExtEx)
                 {
-                    StrExtEx ep = new StrExtEx();
-                    ep = (StrExtEx)Marshal.PtrToStructure(pData, typeof(StrExtEx));
-                    VpExtX = (int)ep.cx;
-                    VpExtY = (int)ep.cy;
+                    StrExtEx ep = (StrExtEx)Marshal.PtrToStructure(pData, typeof(StrExtEx));
+                    VpExtX = ep.cx;
+                    VpExtY = ep.cy;
                 }
                 // Setting WriteMatrix records that the mapping changed. These records write no
                 // page content themselves.
@@ -82,8 +78,7 @@ namespace CalvoTia.PD
                     }
                     else if (type == EmfPlusRecordType.EmfRestoreDC)
                     {
-                        StrRestoreDC dp = new StrRestoreDC();
-                        dp = (StrRestoreDC)
+                        StrRestoreDC dp = (StrRestoreDC)
                             Marshal.PtrToStructure(pData, typeof(StrRestoreDC));
                         // SavedDC is read as a relative count, so -2 unwinds two levels and writes
                         // "Q " twice. Zero or a positive SavedDC gives k <= 0, and nothing is
@@ -140,12 +135,11 @@ namespace CalvoTia.PD
                         // object records act then.
                         if (!WritingPath)
                         {
-                            StrPointRec cp = new StrPointRec();
-                            cp = (StrPointRec)
+                            StrPointRec cp = (StrPointRec)
                                 Marshal.PtrToStructure(pData, typeof(StrPointRec));
                             // The move sets both the start point and the current pen point.
-                            MoveToX = (int)(StartX = (int)cp.x);
-                            MoveToY = (int)(StartY = (int)cp.y);
+                            MoveToX = StartX = cp.x;
+                            MoveToY = StartY = cp.y;
                             if (WritingPath)
                             {
                                 PreProcess(true);
@@ -158,11 +152,10 @@ namespace CalvoTia.PD
                     {
                         if (!WritingPath)
                         {
-                            StrPointRec cp = new StrPointRec();
-                            cp = (StrPointRec)
+                            StrPointRec cp = (StrPointRec)
                                 Marshal.PtrToStructure(pData, typeof(StrPointRec));
-                            int x2 = (int)cp.x;
-                            int y2 = (int)cp.y;
+                            int x2 = cp.x;
+                            int y2 = cp.y;
                             PreProcess(true);
                             // Lines are drawn from the current pen point, which then moves to the
                             // end. A run of LineTo records therefore draws a connected polyline.
@@ -179,8 +172,7 @@ namespace CalvoTia.PD
                         {
                             bool isValid = true;
                             int rx = 0, ry = 0;
-                            StrRectangle rp = new StrRectangle();
-                            rp = (StrRectangle)
+                            StrRectangle rp = (StrRectangle)
                                 Marshal.PtrToStructure(pData, typeof(StrRectangle));
                             // In web HPN mode with filtering on, certain plain rectangles are
                             // dropped. These are ones whose right edge lies strictly between
@@ -504,7 +496,7 @@ namespace CalvoTia.PD
                                 if (DataSize2 == DataSize)
                                 {
                                     newc = new char[nChars];
-                                    k = (long)(System.IntPtr)pData + sizeStrPdfPictAltText;
+                                    k = (long)pData + sizeStrPdfPictAltText;
                                     // The text is stored as big-endian byte pairs, high byte
                                     // first. Each pass reads two bytes, and i and k each step
                                     // twice per pass. When the pair is stored, i is odd, so i / 2
@@ -749,7 +741,7 @@ namespace CalvoTia.PD
                                 if (DataSize2 == DataSize)
                                 {
                                     ExtFontData = new Byte[i1];
-                                    k = (long)(System.IntPtr)pData + sizeStrPdfPictAltText;
+                                    k = (long)pData + sizeStrPdfPictAltText;
                                     for (i = 0; i < i1; i++, k++)
                                     {
                                         if (IntPtr.Size == 8)
@@ -776,7 +768,7 @@ namespace CalvoTia.PD
                                 if (DataSize2 == DataSize)
                                 {
                                     Byte[] TerPixs = new Byte[i1];
-                                    k = (long)(System.IntPtr)pData + sizeStrPdfPictAltText;
+                                    k = (long)pData + sizeStrPdfPictAltText;
                                     for (i = 0; i < i1; i++, k++)
                                     {
                                         if (IntPtr.Size == 8)
@@ -810,7 +802,7 @@ namespace CalvoTia.PD
                                 if (DataSize2 == DataSize)
                                 {
                                     Byte[] AlPixs = new Byte[i1];
-                                    k = (long)(System.IntPtr)pData + sizeStrPdfPictAltText;
+                                    k = (long)pData + sizeStrPdfPictAltText;
                                     for (i = 0; i < i1; i++, k++)
                                     {
                                         if (IntPtr.Size == 8)

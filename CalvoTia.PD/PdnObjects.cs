@@ -47,14 +47,14 @@ namespace CalvoTia.PD {
 
             off += 4;
 
-            int MetafileType = ReadRecordInt(pData, off, DataSize);
+            int ImageType = ReadRecordInt(pData, off, DataSize);
             off += 4;
-            MetaObject[idx].ImageType = MetafileType;
+            MetaObject[idx].ImageType = ImageType;
 
             int SubDataSize = 0;
             IntPtr SubData = IntPtr.Zero;
 
-            if (MetafileType == 0x01) {
+            if (ImageType == 0x01) {
                 MetaObject[idx].PixelWidth = ReadRecordInt(pData, off, DataSize);
                 off += 4;
                 MetaObject[idx].PixelHeight = ReadRecordInt(pData, off, DataSize);
@@ -75,7 +75,7 @@ namespace CalvoTia.PD {
                 SubDataSize = DataSize - off;
 
 
-            } else if (MetafileType == 0x02) {
+            } else if (ImageType == 0x02) {
                 MetaObject[idx].MetaType = ReadRecordInt(pData, off, DataSize);
                 off += 4;
                 SubDataSize = ReadRecordInt(pData, off, DataSize);
@@ -149,7 +149,7 @@ namespace CalvoTia.PD {
                 off += 4;
             }
             if (True(PenDataFlags & (1 << 4))) {
-                MetaObject[idx].MeterLimit = ReadRecordFloat(pData, off, DataSize);
+                MetaObject[idx].MiterLimit = ReadRecordFloat(pData, off, DataSize);
                 off += 4;
             }
             if (True(PenDataFlags & (1 << 5))) {
@@ -206,7 +206,7 @@ namespace CalvoTia.PD {
                 MetaObject[idx].BrushColor = (uint)ReadRecordInt(pData, off, DataSize);
                 off+=4;
             } else if (BrushType == 1) {
-                MetaObject[idx].HashStyle = ReadRecordInt(pData, off, DataSize);
+                MetaObject[idx].HatchStyle = ReadRecordInt(pData, off, DataSize);
                 off += 4;
                 MetaObject[idx].ForeColor = (uint)ReadRecordInt(pData, off, DataSize);
                 off += 4;   // COlorRef
@@ -315,7 +315,7 @@ namespace CalvoTia.PD {
 
             if (compress) {
                 tmplen = 0;
-                tmpb = SsDeflate(p.pField, p.FieldLen, out tmplen, false);
+                tmpb = Deflate(p.pField, p.FieldLen, out tmplen, false);
                 // A zero length from deflate means compression failed, and the stream is then
                 // written uncompressed.
                 if (tmplen > 0) {
@@ -391,8 +391,8 @@ namespace CalvoTia.PD {
         {
             // On 64-bit an int cast would truncate the address, so the arithmetic is done in long.
             if (IntPtr.Size == 8)
-                return (IntPtr)((long)(IntPtr)ptr + offset);
-            return (IntPtr)((int)(IntPtr)ptr + offset);
+                return (IntPtr)((long)ptr + offset);
+            return (IntPtr)((int)ptr + offset);
         }
 
         /// <summary>
@@ -446,8 +446,7 @@ namespace CalvoTia.PD {
                                     idx = 4 * 8;
                                     for (i = 0; i < CRgnCount; i++) {
                                         ptr = IntPtrOffset(pStdRgn, idx);
-                                        pc.StrRectangle r = new StrRectangle();
-                                        r = (StrRectangle)Marshal.PtrToStructure(ptr, typeof(pc.StrRectangle));
+                                        StrRectangle r = (StrRectangle)Marshal.PtrToStructure(ptr, typeof(StrRectangle));
                                         s = "";
                                         pt.x = r.BoundsLeft; pt.y = r.BoundsTop;
                                         ApplyMatrix(xm, ref pt);
@@ -481,8 +480,7 @@ namespace CalvoTia.PD {
                                     // equals it, so that is read instead.
                                     int idx = 16;
                                     ptr = IntPtrOffset(pStdRgn, idx);
-                                    StrRectangle r = new StrRectangle();
-                                    r = (StrRectangle)Marshal.PtrToStructure(ptr, typeof(pc.StrRectangle));
+                                    StrRectangle r = (StrRectangle)Marshal.PtrToStructure(ptr, typeof(StrRectangle));
                                     s = "";
                                     pt.x = r.BoundsLeft;
                                     pt.y = r.BoundsTop;
@@ -553,16 +551,16 @@ namespace CalvoTia.PD {
                         tys[i] = Marshal.ReadByte(tmptypes);
                         tmptypes = IntPtrOffset(tmptypes, 1);
                     }
-                    if (True(PathFlag != 0))
+                    if (PathFlag != 0)
                         WritePdfText(p, "n ", true);
 
                     for (i = 0; i < count; i++) {
                         s = "";
-                        if (True(tys[i] == PT_MOVETO))
+                        if (tys[i] == PT_MOVETO)
                             s += string.Format("{0} {1} m ", X[i], -Y[i]);
                         else if (True(tys[i] & PT_LINETO))
                             s += string.Format("{0} {1} l ", X[i], -Y[i]);
-                        else if (True((tys[i] & PT_BEZIERTO)!=0) && i + 2 < count) {
+                        else if ((tys[i] & PT_BEZIERTO) != 0 && i + 2 < count) {
                             s += string.Format("{0} {1} {2} {3} {4} {5} c ",
                                 X[i], -Y[i], X[i + 1], -Y[i + 1], X[i + 2], -Y[i + 2]);
                             i += 2;

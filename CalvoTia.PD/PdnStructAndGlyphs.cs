@@ -27,11 +27,10 @@ namespace CalvoTia.PD
 			{
 				int olen = 0;
 
-				byte [] lpDecodedStr = null;				
-				lpDecodedStr = GetColorProfileBin();												
-				glen = lpDecodedStr.Length;
+				byte [] profile = GetColorProfileBin();
+				glen = profile.Length;
 
-				byte [] p = this.SsDeflate(lpDecodedStr, glen, out olen, false);																
+				byte [] p = this.Deflate(profile, glen, out olen, false);																
 
 				if (olen > 0)
 				{
@@ -194,12 +193,12 @@ namespace CalvoTia.PD
 					sWrite = True( ele[i].flow == 2 )? "RlTb":"LrTb";					
 					// Indents and spacing are twips divided by 20: LeftIndent 720 gives 36 points.
 					str = string.Format("/EndIndent {0}/O/Layout/SpaceAfter {1}/SpaceBefore {2}/StartIndent {3}/TextAlign/{4}/TextIndent {5}/WritingMode /{6}",
-						FloatToStr((float)ele[i].RightIndent/20.0f),
-						FloatToStr((float)ele[i].SpaceAfter/20.0f),
-						FloatToStr((float)ele[i].SpaceBefore/20.0f),
-						FloatToStr((float)ele[i].LeftIndent/20.0f + (float)ele[i].FirstIndent/20.0f),
+						FloatToStr((float)ele[i].RightIndent/cc.TWIP),
+						FloatToStr((float)ele[i].SpaceAfter/cc.TWIP),
+						FloatToStr((float)ele[i].SpaceBefore/cc.TWIP),
+						FloatToStr((float)ele[i].LeftIndent/cc.TWIP + (float)ele[i].FirstIndent/cc.TWIP),
 						sType,
-						FloatToStr((float)ele[i].LeftIndent/20.0f),
+						FloatToStr((float)ele[i].LeftIndent/cc.TWIP),
 						sWrite												
 					);
 					WritePdfText(pPdf, str, true);
@@ -394,7 +393,7 @@ namespace CalvoTia.PD
 					if(ele[i].type == pc.ClsPdfElem.TypeTd) 
 					{
 						// Width is twips integer-divided by 20, so 1450 gives 72.
-						str = string.Format("/A<</O/Table/Width {0} ", ele[i].width/20);
+						str = string.Format("/A<</O/Table/Width {0} ", ele[i].width/cc.TWIP);
 						WritePdfText(pPdf, str, false);
 						if(ele[i].RowSpan > 1) 
 						{
@@ -407,7 +406,7 @@ namespace CalvoTia.PD
 							WritePdfText(pPdf, str, false);
 						}							
 						// White (0x00ffffff) is treated as no background.
-						if(ele[i].BkColor != 0x00ffffff) 
+						if(ele[i].BkColor != WHITE) 
 						{							
 							WritePdfText(pPdf, "/BackgroundColor[", false);
 							WriteColor2((uint)ele[i].BkColor, false, true);
@@ -689,24 +688,24 @@ namespace CalvoTia.PD
 		/// </summary>
 		int GetFontTablePtr(byte [] FontData, string name, out int size) 
 		{
-			int offset, i;
+			int i, n;
 			int idx= 0;
-			int tablesize;
+			int offset;
 	
 			size=0;
 			pc.ClsOffset Offset = new pc.ClsOffset(FontData, ref idx);
 
-			i = FixShort(Offset.NumTables);
-			for (offset=0; offset<i; offset++)
+			n = FixShort(Offset.NumTables);
+			for (i=0; i<n; i++)
 			{			
 				pc.ClsTableDir TableDir = new pc.ClsTableDir(FontData, ref idx);
-				tablesize = FixLong(TableDir.offset);
-				int ssize = FixLong(TableDir.length);
+				offset = FixLong(TableDir.offset);
+				int length = FixLong(TableDir.length);
 
 				if (string.Compare(TableDir.type, name, true)==0) 
 				{
-					size = ssize;
-					return tablesize;
+					size = length;
+					return offset;
 				}
 			
 			}
@@ -809,10 +808,10 @@ namespace CalvoTia.PD
 		
 			int i,j,k;
 			WORD num_glf;
-			int tablesize;
+			int hmtx;
 			int size=0;
 			int UnitsPerEm= 2048;
-			ushort maxglf;
+			ushort gid;
 			uint width;
 			// get units per EM
 
@@ -843,24 +842,24 @@ namespace CalvoTia.PD
 			num_glf = pc.MakeUshort(FontData, ref j);
 			num_glf = FixShort(num_glf);
 
-			tablesize = GetFontTablePtr(FontData, "hmtx", out size);
+			hmtx = GetFontTablePtr(FontData, "hmtx", out size);
 		
 			// calc glyph widths
 			for(i=0; i<count; i++) 
 			{
-				maxglf  = glf[i];
+				gid = glf[i];
 				// Glyph numbers at or past maxp numGlyphs get width -1.
-				if(maxglf >= k) 
+				if(gid >= k) 
 				{					
 					if(ReverseOrder) pGlyphWidth[count-1-i] = -1;
 					else pGlyphWidth[i] = -1;
 					continue;
 				}
 
-				if(maxglf >= num_glf) maxglf =(ushort)( num_glf - 1);
+				if(gid >= num_glf) gid =(ushort)( num_glf - 1);
 				// hmtx entries are 4 bytes. The high 16 bits of the big-endian uint are
 				// advanceWidth.
-				idx = tablesize + (((int)maxglf)<<2);
+				idx = hmtx + (gid<<2);
 				width = pc.MakeUint(FontData, ref idx);
 				width = FixLong(width);
 				width >>= 16;

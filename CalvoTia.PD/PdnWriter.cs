@@ -490,7 +490,7 @@ namespace CalvoTia.PD
 
 			if (compress)
 			{
-				tmp = SsDeflate(data, len, out tmplen, false);
+				tmp = Deflate(data, len, out tmplen, false);
 				// A zero length means deflate failed, and the data goes uncompressed.
 				if (tmplen > 0)
 				{

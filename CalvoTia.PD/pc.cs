@@ -448,7 +448,7 @@ namespace CalvoTia.PD
 			internal int StartCap;
 			internal int EndCap;
 			internal int LineJoin;
-			internal float MeterLimit;
+			internal float MiterLimit;
 			internal int LineStyle;
 			internal int DashedLineCapType;
 			internal int DashedLineOffset;
@@ -456,7 +456,7 @@ namespace CalvoTia.PD
 			// brush
 			internal int BrushType;
 			internal uint BrushColor;
-			internal int HashStyle;
+			internal int HatchStyle;
 			internal uint ForeColor;
 			internal uint BackColor;
 		}

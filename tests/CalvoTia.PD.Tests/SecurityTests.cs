@@ -91,7 +91,7 @@ namespace CalvoTia.PD.Tests
 			for (int i = 0; i < 20; i++)
 				s += "BT /F1 12 Tf 72 720 Td (deflate me) Tj ET\n";
 			Pdn pdn = new Pdn();
-			char[] z = pdn.SsDeflate(s.ToCharArray(), s.Length, out int n, false);
+			char[] z = pdn.Deflate(s.ToCharArray(), s.Length, out int n, false);
 			byte[] b = Array.ConvertAll(z, x => (byte)x);
 			Assert.True(n > 6 && n < s.Length / 4);
 			Assert.Equal("789C", Hex(b, 2));
