@@ -1,4 +1,5 @@
 using System;
+using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using CalvoTia.PD;
 using Xunit;
@@ -25,9 +26,25 @@ namespace CalvoTia.PD.Tests
 
 		static void Run(Func<int, IntPtr, bool> handler, params int[] data)
 		{
-			IntPtr p = JoinTests.Record(data);
+			IntPtr p = ObjectTests.Record(data);
 			Assert.True(handler(data.Length * 4, p));
 			Marshal.FreeHGlobal(p);
+		}
+
+		[Fact]
+		public void WindowAndViewportRecordsSetTheMapping()
+		{
+			Pdn pdn = new Pdn();
+			IntPtr p = ObjectTests.Record(120, -40);
+			Assert.True(pdn.DoMetafileProc(EmfPlusRecordType.EmfSetWindowOrgEx, 0, 8, p, null));
+			Assert.True(pdn.DoMetafileProc(EmfPlusRecordType.EmfSetViewportExtEx, 0, 8, p, null));
+			Marshal.FreeHGlobal(p);
+			Assert.Equal(120, pdn.WinOrgX);
+			Assert.Equal(-40, pdn.WinOrgY);
+			Assert.Equal(120, pdn.VpExtX);
+			Assert.Equal(-40, pdn.VpExtY);
+			Assert.True(pdn.WriteMatrix);
+			Assert.Equal(2, pdn.RecNo);
 		}
 
 		[Fact]

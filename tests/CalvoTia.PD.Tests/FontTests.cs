@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using CalvoTia.PD;
@@ -30,11 +31,37 @@ namespace CalvoTia.PD.Tests
 			Assert.Equal(0xb1b0afbau, pdn.TableCheckSum(f, 0, size));
 		}
 
+		internal static byte[] Font(string name)
+		{
+			return File.ReadAllBytes("/usr/share/fonts/truetype/liberation/" + name);
+		}
+
+		[Fact]
+		public void TrueTypeFileIsValidatedAndItsStyleRead()
+		{
+			Pdn pdn = new Pdn();
+			byte[] bold = Font("LiberationSans-Bold.ttf");
+			byte[] italic = Font("LiberationSerif-Italic.ttf");
+			bool IsBold, IsItalic;
+			Assert.True(pdn.GetFontProps(bold, out IsBold, out IsItalic));
+			Assert.True(IsBold);
+			Assert.False(IsItalic);
+			Assert.True(pdn.GetFontProps(italic, out IsBold, out IsItalic));
+			Assert.False(IsBold);
+			Assert.True(IsItalic);
+
+			byte[] glyphs = new byte[256];
+			ushort[] text = Array.ConvertAll("Due: $30".ToCharArray(), c => (ushort)c);
+			Assert.True(pdn.ValidateFontData(IntPtr.Zero, bold, bold.Length, text, text.Length, glyphs, new COp.LOGFONT()));
+			ushort[] cjk = { 'A', 0x4e00 };
+			Assert.False(pdn.ValidateFontData(IntPtr.Zero, bold, bold.Length, cjk, 2, glyphs, new COp.LOGFONT()));
+		}
+
 		[Fact]
 		public void SubsetKeepsTheGlyphsInUseWithValidChecksums()
 		{
 			Pdn pdn = new Pdn();
-			byte[] orig = JoinTests.Font("LiberationSans-Regular.ttf");
+			byte[] orig = Font("LiberationSans-Regular.ttf");
 			AssertChecksums(pdn, orig, orig.Length);
 
 			pdn.FontFile = new[] { new pc.ClsFontFile { FontData = orig, FontDataSize = orig.Length } };

@@ -200,5 +200,32 @@ namespace CalvoTia.PD.Tests
 			Assert.Contains(obj + " 0 obj\r\n<</Type/StructElem/S/P /A " + pdn.ele[0].AttribObj + " 0 R \r\n/P " + (obj + 1) + " 0 R >>", s);
 			Assert.Contains((obj + 1) + " 0 obj\r\n<</Type/StructElem/S/Part /K[ " + obj + " 0 R ]", s);
 		}
+
+		[Fact]
+		public void StructureElementsAreSortedAndLinked()
+		{
+			Pdn pdn = new Pdn();
+			int[] lines = { 5, 1, 2, 3 };
+			int[] levels = { 1, 0, 1, 2 };
+			pdn.ele = new pc.ClsPdfElem[4];
+			for (int i = 0; i < 4; i++)
+				pdn.ele[i] = new pc.ClsPdfElem { line = lines[i], level = levels[i] };
+			pdn.TotalEles = 4;
+			pdn.SortStructEleTable();
+			Assert.Equal(new[] { 1, 2, 3, 0 }, Array.ConvertAll(pdn.ele, x => x.UnsortedIdx));
+			Assert.Equal(new[] { -1, 0, 1, 0 }, Array.ConvertAll(pdn.ele, x => x.parent));
+			Assert.Equal(1, pdn.ele[0].FirstChild);
+			Assert.Equal(3, pdn.ele[0].LastChild);
+		}
+
+		[Fact]
+		public void LanguageCodesMapToTags()
+		{
+			Pdn pdn = new Pdn();
+			Assert.Equal("en-US", pdn.GetLangId(0x0409));
+			Assert.Equal("es-ES", pdn.GetLangId(0x0c0a));
+			Assert.Equal("fr-015", pdn.GetLangId(0xe40c));
+			Assert.Equal("", pdn.GetLangId(0x7777));
+		}
 	}
 }

@@ -6,8 +6,31 @@ using Xunit;
 
 namespace CalvoTia.PD.Tests
 {
-	public class SlipTests
+	public class ObjectTests
 	{
+		internal static IntPtr Record(params int[] values)
+		{
+			IntPtr p = Marshal.AllocHGlobal(values.Length * 4 + 4);
+			Marshal.Copy(values, 0, p, values.Length);
+			return p;
+		}
+
+		[Fact]
+		public void PenObjectIsFollowedByItsBrush()
+		{
+			Pdn pdn = new Pdn();
+			pdn.MetaObject = new pc.StrMetaObject[64];
+			// pen: version, type, flags (bit 3: line join), unit, width, join; brush: version, solid, colour
+			IntPtr p = Record(0, 0, 1 << 3, 2, BitConverter.ToInt32(BitConverter.GetBytes(2.5f), 0), 2, 0, 0, 0x7f102030);
+			Assert.True(pdn.DoObject(0x0200 | 3, 36, p));
+			Marshal.FreeHGlobal(p);
+			Assert.True(pdn.MetaObject[3].InUse);
+			Assert.Equal(2.5f, pdn.MetaObject[3].PenWidth);
+			Assert.Equal(2, pdn.MetaObject[3].LineJoin);
+			Assert.Equal(0, pdn.MetaObject[3].BrushType);
+			Assert.Equal(0x7f102030u, pdn.MetaObject[3].BrushColor);
+		}
+
 		[Fact]
 		public void ClipPointsFollowARotatedTransform()
 		{
@@ -23,8 +46,8 @@ namespace CalvoTia.PD.Tests
 		{
 			Pdn pdn = new Pdn();
 			pdn.MetaObject = new pc.StrMetaObject[64];
-			IntPtr p1 = JoinTests.Record(0, 0, 0, 0, 0, 0, 0, 0x111111);
-			IntPtr p17 = JoinTests.Record(0, 0, 0, 0, 0, 0, 0, 0x171717);
+			IntPtr p1 = Record(0, 0, 0, 0, 0, 0, 0, 0x111111);
+			IntPtr p17 = Record(0, 0, 0, 0, 0, 0, 0, 0x171717);
 			pdn.DoObject(0x0200 | 1, 32, p1);
 			pdn.DoObject(0x0200 | 17, 32, p17);
 			Marshal.FreeHGlobal(p1);
@@ -40,12 +63,12 @@ namespace CalvoTia.PD.Tests
 			Pdn pdn = new Pdn();
 			pdn.MetaObject = new pc.StrMetaObject[64];
 			// slot 5 first holds a placeable metafile image: version, type 2, placeable, 24 bytes
-			IntPtr p = JoinTests.Record(0, 2, 2, 24, 0, 0, 0, 0, 0, 0);
+			IntPtr p = Record(0, 2, 2, 24, 0, 0, 0, 0, 0, 0);
 			pdn.DoObject(0x0500 | 5, 40, p);
 			Marshal.FreeHGlobal(p);
 			// then a pen with an 8-byte custom start cap, its texture brush without a transform,
 			// and the brush's 1 x 1 bitmap
-			p = JoinTests.Record(0, 0, 1 << 11, 2, 0x3f800000, 8, 0x55, 0x55, 0, 2, 0, 0, 0, 1, 1, 1, 4, 0x26200a, 0, 0x11223344);
+			p = Record(0, 0, 1 << 11, 2, 0x3f800000, 8, 0x55, 0x55, 0, 2, 0, 0, 0, 1, 1, 1, 4, 0x26200a, 0, 0x11223344);
 			pdn.DoObject(0x0200 | 5, 80, p);
 			Marshal.FreeHGlobal(p);
 			Assert.Equal(2, pdn.MetaObject[5].BrushType);
