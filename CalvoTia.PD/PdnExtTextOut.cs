@@ -206,7 +206,7 @@ namespace CalvoTia.PD
 				}
 				hMetaDC=GetMetaDC();
 				if(SingleByte && nChars>0 && False(ExtOptions & ETO_GLYPH_INDEX) 
-					&& COp.Win32.GetCharWidth(hMetaDC,(int)'w',(int)'w',pdx))
+					&& COp.Win32.GetCharWidth(hMetaDC,'w','w',pdx))
 				{
 					// At small sizes the integer widths are too coarse. The font is recreated 2x,
 					// 3x or 4x larger, and widths are measured there. For example, a 'w' width of
@@ -247,7 +247,7 @@ namespace CalvoTia.PD
 								AvgWidth=TotalWidth2/nChars;
 								for(i=0;i<nChars;i++)
 								{
-									if(line[i]!=(int)' ' && letters[i]<=AvgWidth)
+									if(line[i]!=' ' && letters[i]<=AvgWidth)
 									{
 										if(extra>0)
 										{
@@ -403,7 +403,7 @@ namespace CalvoTia.PD
 						line2=new byte[nChars+1];
 						for(i=0;i<nChars;i++) 
 							line2[i]=(byte)line[i];
-						line2[i]=(byte)0;
+						line2[i]=0;
 						UseGlyphs=false;
 					}
 					else
@@ -433,7 +433,7 @@ namespace CalvoTia.PD
 							}
 							lf.lfPitchAndFamily=FontFile[FontDataFile].lFont.lfPitchAndFamily;
 							if(!FontFile[FontDataFile].IsBold && lf.lfWeight>FW_REGULAR) lf.lfWeight=FW_REGULAR;
-							if(!FontFile[FontDataFile].IsItalic && lf.lfItalic!=0) lf.lfItalic=(byte)0;
+							if(!FontFile[FontDataFile].IsItalic && lf.lfItalic!=0) lf.lfItalic=0;
 							DidFont=true;
 							htnew2=COp.Win32.CreateFontIndirect(ref lf);
 							if(htnew2==IntPtr.Zero)
@@ -476,14 +476,14 @@ namespace CalvoTia.PD
 							gcp.lpOrder=Marshal.AllocCoTaskMem((nChars+1)*Marshal.SizeOf(order[0]));
 							for(i=0;i<nChars;i++) Marshal.WriteInt32(gcp.lpOrder,(i*Marshal.SizeOf(order[0])),0);
 							gcp.lpGlyphs=Marshal.AllocCoTaskMem((TotalLetters+1)*Marshal.SizeOf(Glyphs[0]));
-							for(i=0;i<TotalLetters;i++) Marshal.WriteInt16(gcp.lpGlyphs,(i*Marshal.SizeOf(Glyphs[0])),(short)0);
+							for(i=0;i<TotalLetters;i++) Marshal.WriteInt16(gcp.lpGlyphs,(i*Marshal.SizeOf(Glyphs[0])),0);
 							gcp.nGlyphs=TotalLetters;
 							int InChars=nChars;
 							if(UseClass)
 							{
 								gcp.lpClass=Marshal.AllocCoTaskMem((nChars+1)*Marshal.SizeOf(Class[0]));
-								for(i=0;i<nChars;i++) Marshal.WriteByte(gcp.lpClass,i,(byte)0);
-								Marshal.WriteByte(gcp.lpClass,0,(byte)80);
+								for(i=0;i<nChars;i++) Marshal.WriteByte(gcp.lpClass,i,0);
+								Marshal.WriteByte(gcp.lpClass,0,80);
 								flags|=GCP_CLASSIN;
 							}
 							if(IsIndianChar((char) line[0]) || SearchForArabic)
@@ -570,8 +570,8 @@ namespace CalvoTia.PD
 										}
 										else
 										{
-											BaseGlyphs[i]=FontFile[FontDataFile].LowGlyphs[(int)('.')];
-											Glyphs[i]=FontFile[FontDataFile].LowGlyphs[(int)('.')];
+											BaseGlyphs[i]=FontFile[FontDataFile].LowGlyphs['.'];
+											Glyphs[i]=FontFile[FontDataFile].LowGlyphs['.'];
 										}
 									}
 								}
@@ -674,7 +674,7 @@ namespace CalvoTia.PD
 				{
 					line2=new byte[nChars+1];
 					for(i=0;i<nChars;i++) line2[i]=(byte)line[i];
-					line2[i]=(byte)0;
+					line2[i]=0;
 				}
 			}
 			else
@@ -683,7 +683,7 @@ namespace CalvoTia.PD
 				p2=IntPtrOffset(pData,off);
 				line2=new byte[nChars+1];
 				Marshal.Copy(p2,line2,0,nChars);
-				line2[nChars]=(byte)0;
+				line2[nChars]=0;
 			}
 			if(DidFont)
 			{
@@ -1039,7 +1039,7 @@ namespace CalvoTia.PD
 					}
 					else
 					{
-						byte cur=(byte)0;
+						byte cur=0;
 						byte[] temp=new byte[Count+1];
 						k=0;
 						// The loop runs to Count inclusive so the final pending chunk is flushed.
@@ -1051,7 +1051,7 @@ namespace CalvoTia.PD
 							{
 								if(k>0)
 								{
-									temp[k]=(byte)0;
+									temp[k]=0;
 									WritePdfText(EOP,temp,k,false);
 									k=0;
 								}

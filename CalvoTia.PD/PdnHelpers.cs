@@ -108,7 +108,7 @@ namespace CalvoTia.PD
             float dpiMX = headMeta.DpiX, dpiMY = headMeta.DpiY;
             // The bitmap is sized to the same 5 inches at the header's DPI. For example, at 96 DPI
             // this gives 5 * 96 = 480 pixels per side.
-            int szx = (int)((float)WinX * dpiMX), szy = (int)((float)WinY * dpiMY);
+            int szx = (int)(WinX * dpiMX), szy = (int)(WinY * dpiMY);
             hMetaDC = Win32.CreateCompatibleDC(hdc);
             IntPtr memBitmap = Win32.CreateCompatibleBitmap(hdc, szx, szy);
             IntPtr OldBitmap = Win32.SelectObject(hMetaDC, memBitmap);

@@ -463,7 +463,7 @@ namespace CalvoTia.PD
                         StrPdfElem ep = new StrPdfElem();
                         StrPdfField fd = new StrPdfField();
                         StrPdfEmbedFont fep = new StrPdfEmbedFont();
-                        int i, nChars, CSet, Cid, i1, sizeStrPdfPictAltText, DataSize2;
+                        int i, nChars, CSet, Cid, DataLen, HeaderSize, DataSize2;
                         char b1, b2;
                         char[] newc;
                         long k;
@@ -484,19 +484,19 @@ namespace CalvoTia.PD
                                 nChars = pp.len;
                                 CSet = pp.charset;
                                 Cid = pp.CellId;
-                                sizeStrPdfPictAltText = Marshal.SizeOf(pp);
+                                HeaderSize = Marshal.SizeOf(pp);
                                 // The expected record size is the structure, plus two bytes per
                                 // char, plus the leading 4-byte length, rounded up to a multiple
                                 // of 4. If the structure took 20 bytes and nChars were 3, that is
                                 // 20 + 6 + 4 = 30, rounded to 32. Any other DataSize leaves the
                                 // alt text unchanged.
-                                DataSize2 = sizeStrPdfPictAltText + (2 * nChars) + 4;
+                                DataSize2 = HeaderSize + (2 * nChars) + 4;
                                 if ((DataSize2 % 4) > 0)
                                     DataSize2 = ((DataSize2 / 4) * 4) + 4;
                                 if (DataSize2 == DataSize)
                                 {
                                     newc = new char[nChars];
-                                    k = (long)pData + sizeStrPdfPictAltText;
+                                    k = (long)pData + HeaderSize;
                                     // The text is stored as big-endian byte pairs, high byte
                                     // first. Each pass reads two bytes, and i and k each step
                                     // twice per pass. When the pair is stored, i is odd, so i / 2
@@ -730,19 +730,18 @@ namespace CalvoTia.PD
                                 Marshal.PtrToStructure(pData, typeof(StrPdfEmbedFont));
                             if ((fep.sign[0] == 'E') && (fep.sign[1] == 'F'))
                             {
-                                i1 = fep.length;
-                                // The alt-text size variable is reused as the header size, and the
-                                // same padded-size rule as the alt text applies. Here the trailing
-                                // data is length bytes, not chars.
-                                sizeStrPdfPictAltText = Marshal.SizeOf(fep);
-                                DataSize2 = sizeStrPdfPictAltText + i1 + 4;
+                                DataLen = fep.length;
+                                // The same padded-size rule as the alt text applies. Here the
+                                // trailing data is length bytes, not chars.
+                                HeaderSize = Marshal.SizeOf(fep);
+                                DataSize2 = HeaderSize + DataLen + 4;
                                 if ((DataSize2 % 4) > 0)
                                     DataSize2 = ((DataSize2 / 4) * 4) + 4;
                                 if (DataSize2 == DataSize)
                                 {
-                                    ExtFontData = new Byte[i1];
-                                    k = (long)pData + sizeStrPdfPictAltText;
-                                    for (i = 0; i < i1; i++, k++)
+                                    ExtFontData = new Byte[DataLen];
+                                    k = (long)pData + HeaderSize;
+                                    for (i = 0; i < DataLen; i++, k++)
                                     {
                                         if (IntPtr.Size == 8)
                                             ExtFontData[i] =
@@ -760,16 +759,16 @@ namespace CalvoTia.PD
                             jp = (StrPdfJpeg)Marshal.PtrToStructure(pData, typeof(StrPdfJpeg));
                             if ((jp.sign[0] == 'J') && (jp.sign[1] == 'P'))
                             {
-                                i1 = jp.length;
-                                sizeStrPdfPictAltText = Marshal.SizeOf(jp);
-                                DataSize2 = sizeStrPdfPictAltText + i1 + 4;
+                                DataLen = jp.length;
+                                HeaderSize = Marshal.SizeOf(jp);
+                                DataSize2 = HeaderSize + DataLen + 4;
                                 if ((DataSize2 % 4) > 0)
                                     DataSize2 = ((DataSize2 / 4) * 4) + 4;
                                 if (DataSize2 == DataSize)
                                 {
-                                    Byte[] TerPixs = new Byte[i1];
-                                    k = (long)pData + sizeStrPdfPictAltText;
-                                    for (i = 0; i < i1; i++, k++)
+                                    Byte[] TerPixs = new Byte[DataLen];
+                                    k = (long)pData + HeaderSize;
+                                    for (i = 0; i < DataLen; i++, k++)
                                     {
                                         if (IntPtr.Size == 8)
                                             TerPixs[i] =
@@ -794,16 +793,16 @@ namespace CalvoTia.PD
                                 Marshal.PtrToStructure(pData, typeof(StrPdfAlphaPict));
                             if ((ap.sign[0] == 'A') && (ap.sign[1] == 'P'))
                             {
-                                i1 = ap.length;
-                                sizeStrPdfPictAltText = Marshal.SizeOf(ap);
-                                DataSize2 = sizeStrPdfPictAltText + i1 + 4;
+                                DataLen = ap.length;
+                                HeaderSize = Marshal.SizeOf(ap);
+                                DataSize2 = HeaderSize + DataLen + 4;
                                 if ((DataSize2 % 4) > 0)
                                     DataSize2 = ((DataSize2 / 4) * 4) + 4;
                                 if (DataSize2 == DataSize)
                                 {
-                                    Byte[] AlPixs = new Byte[i1];
-                                    k = (long)pData + sizeStrPdfPictAltText;
-                                    for (i = 0; i < i1; i++, k++)
+                                    Byte[] AlPixs = new Byte[DataLen];
+                                    k = (long)pData + HeaderSize;
+                                    for (i = 0; i < DataLen; i++, k++)
                                     {
                                         if (IntPtr.Size == 8)
                                             AlPixs[i] =
