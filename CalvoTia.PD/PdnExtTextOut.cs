@@ -214,16 +214,16 @@ namespace CalvoTia.PD
 					// WidthScale.
 					if(pdx[0]<=10)
 					{
-						int TotalWidth3=0;
-						int TotalWidth2=0; 
+						int ScaledWidth=0;
+						int MeasuredWidth=0; 
 						for(i=0;i<nChars;i++)
 						{
-							TotalWidth3+=letters[i];
+							ScaledWidth+=letters[i];
 						}
 						WidthScale=2f;
 						if(pdx[0]<=7) WidthScale=3f;
 						if(pdx[0]<=6) WidthScale=4f;
-						TotalWidth3=(int)(TotalWidth3*WidthScale);
+						ScaledWidth=(int)(ScaledWidth*WidthScale);
 						lf=GetLogFont();
 						lf.lfHeight=(int)(lf.lfHeight*WidthScale);
 						lf.lfWidth=0; 
@@ -237,14 +237,14 @@ namespace CalvoTia.PD
 							for(i=0;i<nChars;i++)
 							{
 								letters[i]=pdx[(byte)line[i]];
-								TotalWidth2+=letters[i];
+								MeasuredWidth+=letters[i];
 							}
 							// Rounding difference between the scaled record width and the measured
 							// width. First, narrow non-space chars are nudged by 1 each.
-							if(TotalWidth2!=TotalWidth3)
+							if(MeasuredWidth!=ScaledWidth)
 							{
-								int extra=TotalWidth3-TotalWidth2;
-								AvgWidth=TotalWidth2/nChars;
+								int extra=ScaledWidth-MeasuredWidth;
+								AvgWidth=MeasuredWidth/nChars;
 								for(i=0;i<nChars;i++)
 								{
 									if(line[i]!=' ' && letters[i]<=AvgWidth)
@@ -370,7 +370,7 @@ namespace CalvoTia.PD
 					ushort[] BaseGlyphs=null;
 					ushort[] BaseGlyphs2=null;
 					ushort[] BaseGlyphs3=null;
-					IntPtr pt3=IntPtr.Zero, pt4=IntPtr.Zero;
+					IntPtr hfRegular=IntPtr.Zero, hfPrev=IntPtr.Zero;
 					if(True(ExtOptions & ETO_RTLREADING)) flags|=GCP_LIGATE;
 					if(True(ExtOptions & ETO_RTLREADING)) 
 					{
@@ -382,10 +382,10 @@ namespace CalvoTia.PD
 					if(lf.lfFaceName=="Microsoft YaHei" && lf.lfWeight>FW_REGULAR)
 					{
 						lf.lfWeight=FW_REGULAR;
-						pt3=COp.Win32.CreateFontIndirect(ref lf);
-						if(pt3!=IntPtr.Zero)
+						hfRegular=COp.Win32.CreateFontIndirect(ref lf);
+						if(hfRegular!=IntPtr.Zero)
 						{
-							pt4=COp.Win32.SelectObject(hMetaDC,pt3);
+							hfPrev=COp.Win32.SelectObject(hMetaDC,hfRegular);
 						}
 					}
 					IsRotated=true;
@@ -394,10 +394,10 @@ namespace CalvoTia.PD
 					// so the record is dropped.
 					if(FontDataFile<0)
 					{
-						if(pt4 != IntPtr.Zero)
+						if(hfPrev != IntPtr.Zero)
 						{
-							COp.Win32.SelectObject(hMetaDC,pt4);
-							COp.Win32.DeleteObject(pt3);
+							COp.Win32.SelectObject(hMetaDC,hfPrev);
+							COp.Win32.DeleteObject(hfRegular);
 						}
 						if(!SingleByte) return true;
 						line2=new byte[nChars+1];
@@ -601,16 +601,16 @@ namespace CalvoTia.PD
 							}
 							if(IsIndianChar((char) line[0]) && nChars>1 && (TotalOffWidth&0x0ffff)!=0)
 							{
-								int TotalWidth4=0;
-								int TotalWidth5=0;
-								for(i=0;i<nChars;i++) TotalWidth5+=OffWidth[i];
-								for(i=0;i<InChars;i++) TotalWidth4+=letters[i];
-								if(TotalWidth5>0)
+								int RecordTotal=0;
+								int ShapedTotal=0;
+								for(i=0;i<nChars;i++) ShapedTotal+=OffWidth[i];
+								for(i=0;i<InChars;i++) RecordTotal+=letters[i];
+								if(ShapedTotal>0)
 								{
 									// Shaped widths are rescaled to the record total. For example,
 									// an OffWidth of 30 with totals 100/120 gives 25.
 									for(i=0;i<nChars;i++) 
-										NewWidths[i]=MulDiv(OffWidth[i],TotalWidth4,TotalWidth5);
+										NewWidths[i]=MulDiv(OffWidth[i],RecordTotal,ShapedTotal);
 								}
 								else 
 								{
@@ -632,11 +632,11 @@ namespace CalvoTia.PD
 							}
 							else if(SearchForArabic && OffsetY!=null)
 							{
-								int TotalWidth4=0;
-								int TotalWidth5=0;
-								for(i=0;i<nChars;i++) TotalWidth5+=OffWidth[i];
-								for(i=0;i<InChars;i++) TotalWidth4+=letters[i];
-								for(i=0;i<nChars;i++) NewWidths[i]=MulDiv(OffWidth[i],TotalWidth4,TotalWidth5);
+								int RecordTotal=0;
+								int ShapedTotal=0;
+								for(i=0;i<nChars;i++) ShapedTotal+=OffWidth[i];
+								for(i=0;i<InChars;i++) RecordTotal+=letters[i];
+								for(i=0;i<nChars;i++) NewWidths[i]=MulDiv(OffWidth[i],RecordTotal,ShapedTotal);
 							}
 							else 
 							{
@@ -663,10 +663,10 @@ namespace CalvoTia.PD
 							COp.Win32.DeleteObject(htnew2);
 							COp.Win32.ReleaseDC(IntPtr.Zero,OriginalTextDC);
 						}
-						if(pt4 != IntPtr.Zero)
+						if(hfPrev != IntPtr.Zero)
 						{
-							COp.Win32.SelectObject(hMetaDC,pt4);
-							COp.Win32.DeleteObject(pt3);
+							COp.Win32.SelectObject(hMetaDC,hfPrev);
+							COp.Win32.DeleteObject(hfRegular);
 						}
 					}
 				} 
@@ -735,11 +735,11 @@ namespace CalvoTia.PD
 					j=180+Escapement;
 					// For centered rotated text the offset is half the width, moved back along the
 					// text direction.
-					int Offset3=CenterAlign ? TotalWidth/2 : TotalWidth;
-					int XOffset3 =(int)(Offset3*Math.Cos(j*PI/180d));
-					int YOffset3 =(int)(Offset3*Math.Sin(j*PI/180d));
-					RecX+=XOffset3;
-					RecY-=YOffset3;
+					int Offset=CenterAlign ? TotalWidth/2 : TotalWidth;
+					int XOffset =(int)(Offset*Math.Cos(j*PI/180d));
+					int YOffset =(int)(Offset*Math.Sin(j*PI/180d));
+					RecX+=XOffset;
+					RecY-=YOffset;
 					SaveRecY=RecY;
 					if(BottomAlign)
 					{
