@@ -186,11 +186,11 @@ namespace CalvoTia.PD
 			[DllImport("gdi32.dll", EntryPoint = "GetTextExtentPoint32W")]
 			internal static extern bool GetTextExtentPoint32(IntPtr hdc, ushort[] str, int count, out SIZE size);
 			[DllImport("gdi32.dll")]
-			internal static extern bool LPtoDP(IntPtr hdc, [In, Out] OP_POINT[] pts, int count);
+			internal static extern bool LPtoDP(IntPtr hdc, [In, Out] POINT[] pts, int count);
 			[DllImport("gdi32.dll")]
 			internal static extern bool GetWorldTransform(IntPtr hdc, ref XFORM xf);
 			[DllImport("gdi32.dll")]
-			internal static extern int GetPath(IntPtr hdc, [Out] OP_POINT[] pts, [Out] byte[] types, int count);
+			internal static extern int GetPath(IntPtr hdc, [Out] POINT[] pts, [Out] byte[] types, int count);
 			[DllImport("gdi32.dll")]
 			internal static extern int GetPolyFillMode(IntPtr hdc);
 			[DllImport("gdi32.dll")]
@@ -254,7 +254,7 @@ namespace CalvoTia.PD
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
-		public struct OP_POINT
+		public struct POINT
 		{
 			public int x;
 			public int y;

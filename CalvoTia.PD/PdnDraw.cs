@@ -85,7 +85,7 @@ namespace CalvoTia.PD
 			return Win32.GetTextExtentPoint32(GetMetaDC(), text, count, out size);
 		}
 
-		internal bool LPtoDP(OP_POINT[] pts, int count)
+		internal bool LPtoDP(POINT[] pts, int count)
 		{
 			return Win32.LPtoDP(GetMetaDC(), pts, count);
 		}
@@ -480,12 +480,12 @@ namespace CalvoTia.PD
 		{
 			IntPtr dc = GetMetaDC();
 			int i, t, count = Win32.GetPath(dc, IntPtr.Zero, IntPtr.Zero, 0);
-			OP_POINT[] pt;
+			POINT[] pt;
 			byte[] types;
 
 			if (count <= 1)
 				return true;
-			pt = new OP_POINT[count];
+			pt = new POINT[count];
 			types = new byte[count];
 			Win32.GetPath(dc, pt, types, count);
 			WritePdfText(pPdf, "n ", false);

@@ -697,9 +697,9 @@ namespace CalvoTia.PD
 			}
 			Escapement = lf.lfEscapement/10;
 
-			COp.OP_POINT [] op=new COp.OP_POINT[2];
-			op[0]=new COp.OP_POINT();
-			op[1]=new COp.OP_POINT();
+			COp.POINT [] op=new COp.POINT[2];
+			op[0]=new COp.POINT();
+			op[1]=new COp.POINT();
 			op[0].x=op[0].y=op[1].x=0;
 			op[1].y=Math.Abs(lf.lfHeight)*10;
 			LPtoDP(op,2);

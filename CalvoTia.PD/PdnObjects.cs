@@ -411,7 +411,7 @@ namespace CalvoTia.PD {
             WriteWorldTransform();
 
             if (!WritingPath) {
-                OP_POINT pt = new OP_POINT();
+                POINT pt = new POINT();
 
 
                 IntPtr cliprgn;
@@ -580,7 +580,7 @@ namespace CalvoTia.PD {
             return true;
         }
 
-        internal bool ApplyMatrix(System.Drawing.Drawing2D.Matrix xm, ref OP_POINT pt)
+        internal bool ApplyMatrix(System.Drawing.Drawing2D.Matrix xm, ref POINT pt)
         {
             float[] e = xm.Elements;
             int nx, ny;

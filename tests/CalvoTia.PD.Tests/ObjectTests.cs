@@ -35,7 +35,7 @@ namespace CalvoTia.PD.Tests
 		public void ClipPointsFollowARotatedTransform()
 		{
 			Pdn pdn = new Pdn();
-			COp.OP_POINT pt = new COp.OP_POINT { x = 3, y = 4 };
+			COp.POINT pt = new COp.POINT { x = 3, y = 4 };
 			pdn.ApplyMatrix(new Matrix(0, 1, -1, 0, 10, 20), ref pt);
 			Assert.Equal(6, pt.x);
 			Assert.Equal(23, pt.y);
