@@ -391,7 +391,7 @@ namespace CalvoTia.PD
 
 			LinkBase = "";
 			MaxSysColors = 20;
-			SysColor = new RGBQUAD[20];
+			SysColor = new RGBQUAD[MaxSysColors];
 
 			SetSysColor(0, 0);    // black
 			SetSysColor(1, 0xffffff);   // white

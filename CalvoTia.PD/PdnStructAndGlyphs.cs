@@ -15,7 +15,7 @@ namespace CalvoTia.PD
 			pc.ClsPdfOut pPdf = this.pPdf;
 			int PdfObject = 0;
 			string str;
-			string sFilterz="";
+			string sFilter="";
 			bool bFilterFlate = true;
 			int glen= 0;
 
@@ -38,7 +38,7 @@ namespace CalvoTia.PD
 					// One byte per char, so every char holds a value 0 to 255.
 					for (int k = 0; k < olen; k++) pPdf.pResource[k] = (char)p[k];
 					pPdf.ResourceLen = olen;
-					sFilterz="FlateDecode";
+					sFilter="FlateDecode";
 				}
 				else bFilterFlate = false;			
 			}
@@ -50,7 +50,7 @@ namespace CalvoTia.PD
 				WritePdfText(pPdf, str, true);
 				// '>' is the ASCIIHexDecode end-of-data marker.
 				WritePdfText(pPdf, ">", true);
-				sFilterz="ASCIIHexDecode";
+				sFilter="ASCIIHexDecode";
 			}
 			pPdf.StreamType = 0;
 			pPdf.indents = 0;
@@ -61,7 +61,7 @@ namespace CalvoTia.PD
 			// ResourceLen.
 			str = string.Format("<</Length {0}", enc.AesLen(pPdf.ResourceLen));
 			WritePdfText(pPdf, str, false);
-			str = string.Format("/N 3 /Alternate /DeviceRGB /Filter /{0}>>", sFilterz);
+			str = string.Format("/N 3 /Alternate /DeviceRGB /Filter /{0}>>", sFilter);
 			WritePdfText(pPdf, str, true);
 			WritePdfTextCrLf(pPdf, "stream", true);	
 			pPdf.indents = 0;
@@ -731,7 +731,7 @@ namespace CalvoTia.PD
 			{
 				if(hDC != IntPtr.Zero)
 				{
-					// look up char alleles
+					// look up a char that maps to this glyph
 					for(i=0; i<65535; i++)
 					{
 						if (GetGlyphIndex(hDC, (ushort)i) == glyph) break;

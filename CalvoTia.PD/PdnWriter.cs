@@ -732,7 +732,7 @@ namespace CalvoTia.PD
 			WritePdfText(p, "/Type/Page", true);
 			s = String.Format("/Parent {0} 0 R /Resources {1} 0 R /Contents {2} 0 R", ObjPageTable, ObjResource, ObjContent);
 			WritePdfText(p, s, true);
-			s = String.Format("/MediaBox [0 0 {0} {1}]", FloatToStr(PageWidth / 20.0f), FloatToStr(PageHeight / 20.0f));
+			s = String.Format("/MediaBox [0 0 {0} {1}]", FloatToStr((float)PageWidth / cc.TWIP), FloatToStr((float)PageHeight / cc.TWIP));
 			WritePdfText(p, s, true);
 			if (annots.Length > 0)
 				WritePdfText(p, "/Annots [" + annots.TrimEnd() + "]", true);
